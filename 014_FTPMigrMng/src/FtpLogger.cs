@@ -1,0 +1,108 @@
+using System;
+using ForeignMigratorCore;
+using ForeignMigratorCore.Logger;
+
+namespace FTPMigrMng
+{
+	/// <summary>
+	/// Static facade over the core Logger; admin-level messages are also written to the debug log
+	/// so the debug trace stays complete.
+	/// </summary>
+	public class FtpLogger
+	{
+		public static void Admin(string message)
+		{
+			Logger.Admin( message );
+			Logger.Debug(message);
+		}
+
+		public static void Admin(string message, string detail)
+		{
+			Logger.Admin(message, detail);
+			Logger.Debug(message, detail);
+		}
+
+		public static void AdminString(string messageId)
+		{
+			FtpLogger.Admin( Translator.GetString(messageId) );
+		}
+
+		public static void AdminString(string messageId, object[] o)
+		{
+			FtpLogger.Admin( Translator.Format(messageId, o));
+		}
+
+		public static void Debug(string message)
+		{
+			Logger.Debug(message);
+		}
+
+		public static void Debug(string message, string detail)
+		{
+			Logger.Debug(message, detail);
+		}
+
+		public static void Error(string message)
+		{
+			Logger.Error(message);
+		}
+
+		/// <summary>
+		/// Only the exception message is logged here; the stack trace and inner exceptions are not
+		/// passed on.
+		/// </summary>
+		public static void Error(Exception e)
+		{
+			Logger.Error(e.Message);
+		}
+
+		public static void Error(string message, Exception e)
+		{
+			Logger.Error(message, e.Message);
+		}
+
+		public static void Error(string message, string detail)
+		{
+			Logger.Error(message, detail);
+		}
+
+		public static void Warning(string message)
+		{
+			Logger.Warning(message);
+		}
+
+		public static void Warning(string message, string detail)
+		{
+			Logger.Warning(message, detail);
+		}
+
+		public static void Info(string message)
+		{
+			Logger.Info(message);			
+		}
+
+		public static void Info(string message, string detail)
+		{
+			Logger.Info(message, detail);
+		}
+
+		public static void RegisterError(Exception e)
+		{
+			Logger.RegisterError(e);
+		}
+
+		public static void IgnoreError(Exception e)
+		{
+			Logger.IgnoreError(e);
+		}
+
+		/// <summary>
+		/// Forwards to Msc.HandleException; callers pass throwFurther=false to keep a batch running
+		/// after one failure.
+		/// </summary>
+		public static void HandleException(Exception e, bool throwFurther, bool writeLog)
+		{
+			Msc.HandleException(e, throwFurther, writeLog);
+		}
+	}
+}

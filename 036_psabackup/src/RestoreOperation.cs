@@ -1,0 +1,21 @@
+using System.Data.SqlClient;
+using Scheduler;
+
+namespace psabackup {
+	/// <summary>
+	/// Members take implicit values in order, so inserting one shifts every later value.
+	/// </summary>
+	public enum RestoreOperation {
+		LoadFromDump,
+		StopRestore,
+		SkipRestore,
+		Restore,
+		SetHooks,
+		Insert,
+		Map,
+		RestoreChilds,
+		ExtractCompleted,
+		BeforeExtract
+	};
+
+}
