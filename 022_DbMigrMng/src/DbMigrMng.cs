@@ -316,7 +316,7 @@ namespace DbMigrMng
                 // Every dump goes under StartFolderInDump, and the directory is created before the
                 // numbered folders are probed inside it.
                 dumpDesc.m_RemoteNativeDumpDirectory = System.IO.Path.Combine(dumpDesc.m_RemoteNativeDumpDirectory, StartFolderInDump);
-                ForeignMigratorCore.FileUtils.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
+                ixvarel.FileUtils.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
                 int index = 1;
                 string backupFolder;
                 // Probes Backup1, Backup2, ... and takes the first one that does not exist. If
@@ -328,7 +328,7 @@ namespace DbMigrMng
                     index++;
                 } while (System.IO.Directory.Exists(backupFolder));
                 dumpDesc.m_RemoteNativeDumpDirectory = System.IO.Path.Combine(dumpDesc.m_RemoteNativeDumpDirectory, backupFolder);
-                ForeignMigratorCore.FileUtils.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
+                ixvarel.FileUtils.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
                 BackupDatabases(dumpDesc, Databases);
                 // dbmap.xml is written beside the dumps in the same numbered folder. It uses the
                 // Databases/Database/@Name,@Domain layout that LoadDbMap reads back.

@@ -5,6 +5,7 @@ using System.Reflection;
 
 using ForeignMigratorCore;
 using ForeignMigratorCore.Assistants;
+using ixvarel;
 
 namespace DbMigrMng
 {

@@ -246,9 +246,9 @@ namespace WinAgentWebIntf
 
 		public void Stop()
 		{
-			// Set before unloading so IsExit already reads true while the domain shuts down.
+			// Set before stopping so IsExit already reads true while the server shuts down.
 			doExit = true;
-			HttpRuntime.UnloadAppDomain();
+			m_app.Stop();
 		}
 		
 		public bool IsExit { get { return doExit; } }

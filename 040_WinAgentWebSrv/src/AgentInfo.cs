@@ -198,8 +198,8 @@ namespace WinAgentWebSrv
 			data.Address = address;
 			data.Login = login;
 			data.Password = password;
-			data.BackupSysAdminLogin = backuplogin;
-			data.BackupSysAdminPassword = backuploginpwd;
+			data.SysAdminLogin = backuplogin;
+			data.SysAdminPassword = backuploginpwd;
 			data.PrepareForBackup(DumpDesc);
 			// The flag is on only during this call. It is reset in finally and saved that way with
 			// the description.

@@ -7,6 +7,8 @@ using WinAgentWebIntf;
 using ForeignMigratorCore;
 using WinAgent;
 using ForeignMigratorCore.Logger;
+using ixvarel.Logger;
+using Logger = ForeignMigratorCore.Logger.Logger;
 
 
 namespace WinAgentWebSrv

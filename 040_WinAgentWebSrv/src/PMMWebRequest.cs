@@ -20,6 +20,7 @@ namespace WinAgentWebSrv {
         private int m_streamPosition = 0;
 
         private int m_ContentOffset = 0;
+        private int m_bodyPosition = -1;
 
         private PMMWebResponce m_responce = new PMMWebResponce();
 
@@ -193,6 +194,7 @@ namespace WinAgentWebSrv {
                 m_inputStream.Position = m_ContentOffset;
                 m_inputStream.Read(Body, 0, PreloadedLength);
             }
+            m_bodyPosition = m_ContentOffset + PreloadedLength;
 
             logCall("GetPreloadedEntityBody", System.Text.Encoding.UTF8.GetString(Body));
             return Body;
@@ -220,7 +222,7 @@ namespace WinAgentWebSrv {
         }
 
         public override string GetAppPathTranslated() {
-            string Path = HttpRuntime.AppDomainAppPath.Replace("/", "\\");
+            string Path = HttpRuntime.AppDomainAppPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
             logCall("GetAppPathTranslated", Path);
 
@@ -272,16 +274,16 @@ namespace WinAgentWebSrv {
                 path = path.Substring(this.VirtualPath.Length);
             }
 
-            string MapedPath = path.Replace("/", "\\");
+            string MapedPath = path.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
-            // A leading backslash would make the relative part rooted, and Path.Combine would then
+            // A leading separator would make the relative part rooted, and Path.Combine would then
             // drop the application folder.
-            if (MapedPath.StartsWith("\\")) {
+            if (MapedPath.StartsWith(System.IO.Path.DirectorySeparatorChar.ToString())) {
                 MapedPath = MapedPath.Substring(1);
             }
 
             MapedPath = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, MapedPath);
-            MapedPath = MapedPath.Replace("/", "\\");
+            MapedPath = MapedPath.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
             // GetFullPath resolves ".." segments. With virtual path "/app", the path
             // "/app/../../x" becomes "..\..\x", resolves above the application folder and is
@@ -300,9 +302,10 @@ namespace WinAgentWebSrv {
             string root = System.IO.Path.GetFullPath(HttpRuntime.AppDomainAppPath);
             // The trailing separator stops a sibling such as "C:\site2" from passing as inside
             // "C:\site". The Equals branch accepts the folder itself.
-            string rootDir = root.EndsWith("\\") ? root : root + "\\";
+            char sep = System.IO.Path.DirectorySeparatorChar;
+            string rootDir = root.EndsWith(sep.ToString()) ? root : root + sep;
             return fullPath.StartsWith(rootDir, StringComparison.OrdinalIgnoreCase)
-                || fullPath.Equals(rootDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                || fullPath.Equals(rootDir.TrimEnd(sep), StringComparison.OrdinalIgnoreCase);
         }
 
 
@@ -431,23 +434,33 @@ namespace WinAgentWebSrv {
 
         public override int ReadEntityBody(byte[] buffer, int size) {
             logCall("ReadEntityBody");
-            int start = m_streamPosition;
             if (size <= 0) {
                 return 0;
             }
-
-            readContent();
-            // Only the bytes by which this read advanced m_streamPosition are returned, copied
-            // from the old position and capped at size. With nothing new available it returns 0
-            // without waiting.
-            int count = m_streamPosition - start;
+            // The body is read on from the end of what GetPreloadedEntityBody gave. Bytes not yet
+            // received are waited for like the headers: 10 empty polls of 100 ms at most, after
+            // which 0 is returned.
+            if (m_bodyPosition < m_ContentOffset) {
+                m_bodyPosition = m_ContentOffset;
+            }
+            int Tries = 0;
+            while (m_inputStream.Length <= m_bodyPosition && Tries < 10) {
+                if (!readContent()) {
+                    System.Threading.Thread.Sleep(100);
+                    Tries++;
+                }
+            }
+            int count = (int)m_inputStream.Length - m_bodyPosition;
 
             if (count > 0) {
                 if (count > size) {
                     count = size;
                 }
-                m_inputStream.Position = start;
+                m_inputStream.Position = m_bodyPosition;
                 m_inputStream.Read(buffer, 0, count);
+                m_bodyPosition += count;
+            } else {
+                count = 0;
             }
             return count;
         }
@@ -561,8 +574,10 @@ namespace WinAgentWebSrv {
             int readedSize;
             bool stop = false;
 
-            while (!stop) {
+            // Parsing ends with the headers, so body lines are never taken as headers.
+            while (!stop && m_ContentOffset == 0) {
                 int start = m_streamPosition;
+                m_inputStream.Position = m_streamPosition;
                 do {
                     readedSize = m_inputStream.ReadByte();
                 } while ((readedSize != (int)'\r') && (readedSize >= 0));

@@ -6,6 +6,8 @@ using System.IO;
 using WinAgentWebIntf;
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
+using ixvarel.Logger;
+using Logger = ForeignMigratorCore.Logger.Logger;
 
 namespace WinAgentWebSrv
 {

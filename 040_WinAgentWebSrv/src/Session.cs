@@ -377,7 +377,7 @@ namespace WinAgentWebSrv
 					// Strips the dump directory prefix to give a relative path. For example,
 					// "C:\d\a\b.sql" with the root "C:\d" becomes "a\b.sql".
 					string f = res[i].ToString().Substring(ai.DumpDesc.m_RemoteNativeDumpDirectory.Length);
-					if (f.StartsWith("\\")) // Cut root directory
+					if (f.StartsWith(Path.DirectorySeparatorChar.ToString())) // Cut root directory
 					{
 						f = f.Substring(1);
 					}
