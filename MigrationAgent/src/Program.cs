@@ -1,21 +1,21 @@
 using System;
-using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
 using WinAgentWebIntf;
 
 namespace MigrationAgent
 {
 	/// <summary>
-	/// The agent's host: serves the web service until it is interrupted (Ctrl+C or SIGINT).
+	/// The agent's host: serves the web service until it gets SIGINT (Ctrl+C) or SIGTERM.
 	/// </summary>
 	class Program
 	{
 		static void Main()
 		{
-			ManualResetEvent stop = new ManualResetEvent(false);
-			Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; stop.Set(); };
+			UnixSignal[] stop = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
 			WebServerLauncher.StartWebServer();
 			Console.WriteLine("Migration agent started.");
-			stop.WaitOne();
+			UnixSignal.WaitAny(stop);
 			WebServerLauncher.StopWebServer();
 			Console.WriteLine("Migration agent stopped.");
 		}
