@@ -40,7 +40,7 @@ namespace Plesk811Agent
         // *****************************************************************************
         public Plesk811AgentImpl()
         {
-            PleskBackupMigratorCore.PsaUtils.InitBackup();
+            MisaTec.PsaUtils.InitBackup();
         }
         // *****************************************************************************
         public DumpDescription InitializeDump(DumpDescription dumpDesc)

@@ -46,7 +46,7 @@ namespace Plesk83MigratorPlatform
 			get
 			{
 				System.Version platformExpected = new System.Version(8, 3);
-				System.Version platformFound = PleskBackupMigratorCore.PsaUtils.getPSAVersion();
+				System.Version platformFound = MisaTec.PsaUtils.getPSAVersion();
 				
 				if(null == platformFound)
 				{

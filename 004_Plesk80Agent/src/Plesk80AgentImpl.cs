@@ -1,6 +1,6 @@
 using System;
 
-using PleskBackup80;
+using PleskBackup811;
 using PleskBackupMigratorCore;
 using ForeignMigratorCore.Logger;
 
@@ -10,24 +10,24 @@ namespace Plesk80Agent
   {
     private ForeignMigratorCore.AgentStatus m_status;
     private ForeignMigratorCore.MigrationParameters m_migrParams;
-    private PleskBackup80.AgentQuickInfo m_agentQuickInfo;
-    private PleskBackup80.PleskBackupDump m_backupDump;
+    private PleskBackup811.AgentQuickInfo m_agentQuickInfo;
+    private PleskBackup811.PleskBackupDump m_backupDump;
     private DumpWriter m_dumpWriter;
 
     private void initQuickInfoEngine()
     {
-      m_agentQuickInfo = new PleskBackup80.AgentQuickInfo();
+      m_agentQuickInfo = new PleskBackup811.AgentQuickInfo();
     }
 
     private void initDumpEngine()
     {
-      m_backupDump = new PleskBackup80.PleskBackupDump(m_agentQuickInfo);
+      m_backupDump = new PleskBackup811.PleskBackupDump(m_agentQuickInfo);
       m_dumpWriter = new DumpWriter(m_agentQuickInfo, m_backupDump);
     }
 
     public Plesk80AgentImpl()
     {
-      PsaUtils.InitBackup();
+      MisaTec.PsaUtils.InitBackup();
     }
 
     #region IAgent Members
@@ -65,7 +65,7 @@ namespace Plesk80Agent
 
       Logger.Debug(string.Format("Plesk80AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
 
-      m_status = ForeignMigratorCore.AgentStatus.Creating;
+      m_status = ForeignMigratorCore.AgentStatus.Busy;
       // Builds a fresh dump engine on each call, over the quick-info engine from Initialize, so
       // Initialize must run first or both engines get a null quick-info object.
       initDumpEngine();
@@ -74,7 +74,7 @@ namespace Plesk80Agent
       
       // Stays at Creating if GetDump throws, since the status is only moved to Created after the
       // writer returns.
-      m_status = ForeignMigratorCore.AgentStatus.Created;
+      m_status = ForeignMigratorCore.AgentStatus.Ready;
 
       Logger.Debug("Plesk80AgentImpl::PrepareDump finished");
       return dumpDesc;
@@ -100,7 +100,7 @@ namespace Plesk80Agent
       // Initialize throws a NullReferenceException.
       initQuickInfoEngine();
 
-      m_status = ForeignMigratorCore.AgentStatus.Ready;
+      m_status = ForeignMigratorCore.AgentStatus.Idle;
 
       return true;
     }

@@ -1,8 +1,5 @@
 using System;
 using PleskBackupMigratorCore;
-using PleskBackupMigratorCore.Okapi.Provisioning;
-using PleskBackupMigratorCore.Engine.Storages;
-using PleskBackupMigratorCore.Filters;
 using Plesk76Agent;
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
@@ -37,7 +34,7 @@ namespace Plesk76MigratorPlatform
 			get 
 			{
 				Version	VersionToMigrate = new Version(7,6);
-				Version psaVersion = PsaUtils.getPSAVersion();
+				Version psaVersion = MisaTec.PsaUtils.getPSAVersion();
 				if (null==psaVersion) 
 				{
 					Logger.Debug(string.Format("{0}::PlatformDetected: (false)","Plesk76MigrationPlatform" ) );

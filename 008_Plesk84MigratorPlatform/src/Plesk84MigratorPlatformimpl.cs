@@ -31,7 +31,7 @@ namespace Plesk84MigratorPlatform
             get
             {
                 Version supportedVersion = new Version(8, 4);
-                Version PSAVersion = PleskBackupMigratorCore.PsaUtils.getPSAVersion();
+                Version PSAVersion = MisaTec.PsaUtils.getPSAVersion();
 
                 // A null version from getPSAVersion is treated as "not installed" rather than an
                 // error, so detection never throws here.

@@ -50,7 +50,7 @@ namespace Plesk80MigratorPlatform
             {
                 // only Plesk 8.1 is supported by this comunications class.
                 System.Version pleskRequiredVersion = new System.Version(8, 1, 0);
-                System.Version pleskVersion = PleskBackupMigratorCore.PsaUtils.getPSAVersion();
+                System.Version pleskVersion = MisaTec.PsaUtils.getPSAVersion();
 
                 // A null version means no panel version could be read, which is reported as not
                 // detected rather than thrown.

@@ -1,6 +1,6 @@
 using System;
 using ForeignMigratorCore;
-using PleskBackup76;
+using PleskBackup811;
 using ForeignMigratorCore.Logger;
 using PleskBackupMigratorCore;
 
@@ -12,7 +12,7 @@ namespace Plesk76Agent
 
         private void initQuickInfoEngine()
         {
-            m_agentQuickInfo = new PleskBackup76.AgentQuickInfo();
+            m_agentQuickInfo = new PleskBackup811.AgentQuickInfo();
         }
 
         private void initDumpEngine()
@@ -28,7 +28,7 @@ namespace Plesk76Agent
         {
             // Backup support is set up once per agent, before Initialize or any dump call can use
             // it.
-            PsaUtils.InitBackup();
+            MisaTec.PsaUtils.InitBackup();
         }
         #endregion
 
@@ -42,7 +42,7 @@ namespace Plesk76Agent
             // This fixed ID tags the archive format; the receiving side matches on it, so it must
             // not change while the dump layout stays the same.
             dumpDesc.m_FormatID = "{944A0D9D-3A02-41d3-8DE8-15F9839A4CD7}";
-            dumpDesc.m_FormatVersion = PsaUtils.getPSABUVersion();
+            dumpDesc.m_FormatVersion = MisaTec.PsaUtils.getPSABUVersion();
             dumpDesc.m_LocalNativeDumpFileName = "psaDump.zip";
             Logger.Debug(String.Format("Plesk76AgentImpl::InitializeDump. FormatID ({0}), FormatVersion ({1})",
                 dumpDesc.m_FormatID, dumpDesc.m_FormatVersion));
@@ -62,13 +62,13 @@ namespace Plesk76Agent
             Logger.Debug(String.Format("Plesk76AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
             // Status stays busy until GetDump returns; if GetDump throws, it is never set to
             // finished and callers polling Status keep seeing busy.
-            m_status = AgentStatus.asBusy;
+            m_status = AgentStatus.Busy;
             // Recreating the writer here keeps state from an earlier dump out of the next one.
             initDumpEngine();
 
             dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
 
-            m_status = AgentStatus.asFinished;
+            m_status = AgentStatus.Ready;
             Logger.Debug("Plesk76AgentImpl::PrepareDump finished");
             return dumpDesc;
         }
@@ -87,7 +87,7 @@ namespace Plesk76Agent
             m_migrParams = param;
             initQuickInfoEngine();
             // Initialize leaves the agent idle; a second call replaces the quick-info engine.
-            m_status = AgentStatus.asIdle;
+            m_status = AgentStatus.Idle;
 
             return true;
         }
@@ -117,7 +117,7 @@ namespace Plesk76Agent
         private AgentStatus m_status;
         private MigrationParameters m_migrParams;
 
-        private PleskBackup76.AgentQuickInfo m_agentQuickInfo;
+        private PleskBackup811.AgentQuickInfo m_agentQuickInfo;
 
         private PleskBackupDump m_backupDump;
         private DumpWriter m_dumpWriter;

@@ -1,8 +1,8 @@
 using System;
 
 using ForeignMigratorCore.Logger;
-using ZalnotorBackupMigratorCore;
-using ZalnotorBackup82;
+using PleskBackupMigratorCore;
+using PleskBackup811;
 
 namespace PelriLin
 {
@@ -17,27 +17,27 @@ namespace PelriLin
 		ForeignMigratorCore.AgentStatus m_status;
 		ForeignMigratorCore.MigrationParameters m_migrParams;
 
-		ZalnotorBackup82.AgentQuickInfo m_agentQuickInfo;
-		ZalnotorBackupDump m_backupDump;
+		PleskBackup811.AgentQuickInfo m_agentQuickInfo;
+		PleskBackupDump m_backupDump;
 		DumpWriter m_dumpWriter;
 
 		void initQuickInfoEngine()
 		{
-			m_agentQuickInfo = new ZalnotorBackup82.AgentQuickInfo();
+			m_agentQuickInfo = new PleskBackup811.AgentQuickInfo();
 		}
 
 		void initDumpEngine()
 		{
 			// The dump and its writer share the quick-info object set up by Initialize. If
 			// Initialize has not run, both get a null quick-info.
-			m_backupDump = new ZalnotorBackupDump(m_agentQuickInfo);
+			m_backupDump = new PleskBackupDump(m_agentQuickInfo);
 			m_dumpWriter = new DumpWriter(m_agentQuickInfo, m_backupDump);
 		}
 		#endregion
 
 		public PelriLinImpl()
 		{
-			PsaUtils.InitBackup();
+			MisaTec.PsaUtils.InitBackup();
 		}
 
 #region IAgent Members
@@ -70,7 +70,7 @@ namespace PelriLin
 				throw new ArgumentNullException("dumpDesc");
 
 			Logger.Debug(String.Format("PelriLinImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
-			m_status = ForeignMigratorCore.AgentStatus.DumpCreating;
+			m_status = ForeignMigratorCore.AgentStatus.Busy;
 
 			// Each PrepareDump builds a fresh dump and writer, so nothing carries over between
 			// calls.
@@ -78,7 +78,7 @@ namespace PelriLin
 			dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
 
 			// Completed is set only when GetDump returns. If it throws, Status stays DumpCreating.
-			m_status = ForeignMigratorCore.AgentStatus.Completed;
+			m_status = ForeignMigratorCore.AgentStatus.Ready;
 
 			Logger.Debug("PelriLinImpl::PrepareDump finished");
 
@@ -99,7 +99,7 @@ namespace PelriLin
 			m_migrParams = param;
 			initQuickInfoEngine();
 
-			m_status = ForeignMigratorCore.AgentStatus.Initialized;
+			m_status = ForeignMigratorCore.AgentStatus.Idle;
 
 			return true;
 		}

@@ -1,7 +1,7 @@
 using System;
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
-using PleskBackup84;
+using PleskBackup811;
 using PleskBackupMigratorCore;
 
 namespace Plesk84Agent
@@ -14,7 +14,7 @@ namespace Plesk84Agent
 
         private MigrationParameters m_migrParams;
 
-        private PleskBackup84.AgentQuickInfo m_agentQuickInfo;
+        private PleskBackup811.AgentQuickInfo m_agentQuickInfo;
 
         private PleskBackupDump m_backupDump;
 
@@ -24,7 +24,7 @@ namespace Plesk84Agent
 
         private void initQuickInfoEngine()
         {
-            m_agentQuickInfo = new PleskBackup84.AgentQuickInfo();
+            m_agentQuickInfo = new PleskBackup811.AgentQuickInfo();
         }
         
         private void initDumpEngine()
@@ -36,7 +36,7 @@ namespace Plesk84Agent
         public Plesk84AgentImpl()
         {
             // Runs once per agent instance, before Initialize or any dump call.
-            PsaUtils.InitBackup();
+            MisaTec.PsaUtils.InitBackup();
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Plesk84Agent
             
             Logger.Debug(string.Format("Plesk84AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
             
-            m_status = AgentStatus.RUNNING;
+            m_status = AgentStatus.Busy;
             
             // Builds on m_agentQuickInfo, so Initialize must run first or the dump engine gets
             // null quick info. A fresh dump and writer are made on every call.
@@ -89,7 +89,7 @@ namespace Plesk84Agent
             // SUCCESS.
             dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
             
-            m_status = AgentStatus.SUCCESS;
+            m_status = AgentStatus.Ready;
 
             Logger.Debug("Plesk84AgentImpl::PrepareDump finished");
 
@@ -117,7 +117,7 @@ namespace Plesk84Agent
             // instance.
             initQuickInfoEngine();
             
-            m_status = AgentStatus.INIT;
+            m_status = AgentStatus.Idle;
             
             return true;
         }

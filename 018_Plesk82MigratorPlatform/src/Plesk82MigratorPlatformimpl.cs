@@ -45,7 +45,7 @@ namespace Plesk82MigratorPlatform
             get
             {
                 Version requiredVersion = new Version(8,2);
-                Version detectedVersion = PsaUtils.getPSAVersion();
+                Version detectedVersion = MisaTec.PsaUtils.getPSAVersion();
 
                 // A null version means no panel version could be read, which is reported as not
                 // detected rather than as an error.

@@ -23,7 +23,7 @@ namespace Plesk811MigratorPlatform
                 // Until detection succeeds, the fixed name "Plesk 8.1.1" is returned.
                 if (PlatformDetected)
                 {
-                    Version ver = PleskBackupMigratorCore.PsaUtils.getPSAVersion();
+                    Version ver = MisaTec.PsaUtils.getPSAVersion();
                     // Only the build number is taken from the installed version, so "Plesk 8.1.x"
                     // is reported even though detection already pinned major and minor to 8.1.
                     name = "Plesk 8.1." + ver.Build.ToString();
@@ -45,7 +45,7 @@ namespace Plesk811MigratorPlatform
             get
             {
                 Version minVersion = new Version(8, 1, 1);
-                Version psaVersion = PleskBackupMigratorCore.PsaUtils.getPSAVersion();
+                Version psaVersion = MisaTec.PsaUtils.getPSAVersion();
                 // A null version means no installed panel was found, so detection reports false.
                 if(null == psaVersion)
                 {

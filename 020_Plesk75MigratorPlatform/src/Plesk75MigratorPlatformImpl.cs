@@ -37,7 +37,7 @@ namespace Plesk75MigratorPlatform
             get
             {
                 Version pleskVersion75 = new Version(7, 5);
-                Version ourPleskVersion = PsaUtils.getPSAVersion();
+                Version ourPleskVersion = MisaTec.PsaUtils.getPSAVersion();
                 // A null version means no panel version could be read; that is reported as not
                 // detected rather than as an error.
                 if (null == ourPleskVersion)

@@ -1,8 +1,8 @@
 using System;
 using ForeignMigratorCore;
-using ZalnotorBackupMigratorCore;
+using PleskBackupMigratorCore;
 using ForeignMigratorCore.Logger;
-using ZalnotorBackup75;
+using PleskBackup75;
 using System.Diagnostics.CodeAnalysis;
 
 namespace IxtaFen
@@ -13,27 +13,27 @@ namespace IxtaFen
         private AgentStatus m_status;
         private MigrationParameters m_migrParams;
 
-        private ZalnotorBackup75.AgentQuickInfo m_agentQuickInfo;
-        private ZalnotorBackupDump m_backupDump;
+        private PleskBackup75.AgentQuickInfo m_agentQuickInfo;
+        private PleskBackupDump m_backupDump;
         private DumpWriter m_dumpWriter;
 
         private void initQuickInfoEngine()
         {
-            m_agentQuickInfo = new ZalnotorBackup75.AgentQuickInfo();
+            m_agentQuickInfo = new PleskBackup75.AgentQuickInfo();
         }
 
         private void initDumpEngine()
         {
             // Both dump objects share the quick-info instance created in Initialize, so Initialize
             // must run before PrepareDump.
-            m_backupDump = new ZalnotorBackupDump(m_agentQuickInfo);
+            m_backupDump = new PleskBackupDump(m_agentQuickInfo);
             m_dumpWriter = new DumpWriter(m_agentQuickInfo, m_backupDump);
         }
 
         public IxtaFenImpl()
         {
             // Backup utilities are initialized once per agent, before any other method is called.
-            PsaUtils.InitBackup();
+            MisaTec.PsaUtils.InitBackup();
         }
 
         public DumpDescription InitializeDump(DumpDescription dumpDesc)
@@ -46,7 +46,7 @@ namespace IxtaFen
             // Fixed format identifier for this dump, set together with the PSA backup version and
             // the local file name.
             dumpDesc.m_FormatID = "{944A0D9D-3A02-41d3-8DE8-15F9839A4CD7}";
-            dumpDesc.m_FormatVersion = PsaUtils.getPSABUVersion();
+            dumpDesc.m_FormatVersion = MisaTec.PsaUtils.getPSABUVersion();
             dumpDesc.m_LocalNativeDumpFileName = "psaDump.zip";
 
             Logger.Debug(
@@ -72,13 +72,13 @@ namespace IxtaFen
 
             Logger.Debug(string.Format("IxtaFenImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
 
-            m_status = AgentStatus.AS_PrepareDump;
+            m_status = AgentStatus.Busy;
             // A fresh backup dump and writer are built on every call, so no state carries over
             // from an earlier PrepareDump.
             initDumpEngine();
             dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
             // Reached only when GetDump returns; if it throws, Status stays at AS_PrepareDump.
-            m_status = AgentStatus.AS_Finished;
+            m_status = AgentStatus.Ready;
             Logger.Debug("IxtaFenImpl::PrepareDump finished");
 
             return dumpDesc;
@@ -101,7 +101,7 @@ namespace IxtaFen
             m_migrParams = param;
             initQuickInfoEngine();
             // The status becomes AS_Inited only after the quick-info engine exists.
-            m_status = AgentStatus.AS_Inited;
+            m_status = AgentStatus.Idle;
 
             return true;
         }
@@ -116,13 +116,13 @@ namespace IxtaFen
             Logger.Debug("IxtaFenImpl::GetQuickInfoXml");
             // The field is cast to the core quick-info type, whose XML methods are the ones called
             // here; Initialize must have run first.
-            return ((ZalnotorBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetQuickInfoXml();
+            return ((PleskBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetQuickInfoXml();
         }
 
         public string GetIPAddressesXml(string selectedAccounts)
         {
             Logger.Debug("IxtaFenImpl::GetIPAddressesXml");
-            return ((ZalnotorBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetIPAddressesXml(selectedAccounts);
+            return ((PleskBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetIPAddressesXml(selectedAccounts);
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using ForeignMigratorCore.Logger;
 using ForeignMigratorCore;
 using PleskBackupMigratorCore;
-using PleskBackup83;
+using PleskBackup811;
 
 namespace Plesk83Agent
 {
@@ -14,14 +14,14 @@ namespace Plesk83Agent
 	{
 		AgentStatus m_status;
 		MigrationParameters m_migrParams;
-		PleskBackup83.AgentQuickInfo m_agentQuickInfo;
+		PleskBackup811.AgentQuickInfo m_agentQuickInfo;
 
 		PleskBackupDump m_backupDump;
 		DumpWriter m_dumpWriter;
 
 		private void initQuickInfoEngine()
 		{
-			m_agentQuickInfo = new PleskBackup83.AgentQuickInfo();
+			m_agentQuickInfo = new PleskBackup811.AgentQuickInfo();
 		}
 
 		private void initDumpEngine()
@@ -35,7 +35,7 @@ namespace Plesk83Agent
 		public Plesk83AgentImpl()
 		{
 			// Runs once for each agent instance, before any interface method.
-			PsaUtils.InitBackup();
+			MisaTec.PsaUtils.InitBackup();
 		}
 
 		#region IMigratorAgent
@@ -72,12 +72,12 @@ namespace Plesk83Agent
 
 			Logger.Debug(string.Format("Plesk83AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
 
-			m_status = AgentStatus.StatusPrepareDump;
+			m_status = AgentStatus.Busy;
 			// A fresh dump engine is built for each call, so nothing is kept from an earlier dump.
 			initDumpEngine();
 			dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
 			// If GetDump throws, the status stays at StatusPrepareDump.
-			m_status = AgentStatus.StatusReady;
+			m_status = AgentStatus.Ready;
 
 			Logger.Debug("Plesk83AgentImpl::PrepareDump finished");
 			
@@ -99,7 +99,7 @@ namespace Plesk83Agent
 
 			m_migrParams = param;
 			initQuickInfoEngine();
-			m_status = AgentStatus.StatusInitialized;
+			m_status = AgentStatus.Idle;
 
 			return true;
 		}

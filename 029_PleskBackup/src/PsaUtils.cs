@@ -7,7 +7,7 @@ namespace PleskBackup
     {
         static public string getPSAInstallDir()
         {
-            using (RegistryKey config = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PLESK\PSA Config\Config"))
+            using (RegistryKey config = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZALNOTOR\PSA Config\Config"))
             {
                 // OpenSubKey returns null when the key is absent, and using skips Dispose on null,
                 // so this early return is needed.

@@ -61,5 +61,21 @@ namespace PleskBackup75
 			// Callers check for the archive file right after this returns.
 			m_env.startAsync();
 		}
+
+		public void enableCancel()
+		{
+		}
+
+		public void showError(string message, string details)
+		{
+		}
+
+		/// <summary>
+		/// Returning false for every warning means no warning is shown or answered during the dump.
+		/// </summary>
+		public bool showWarning(string message, string details)
+		{
+			return false;
+		}
 	}
 }

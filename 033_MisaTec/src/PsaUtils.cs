@@ -29,11 +29,24 @@ namespace MisaTec
                 string backupDll = Path.Combine(installDir, @"admin\bin\psabackup.dll");
                 string obsoleteDll = Path.Combine(installDir, @"admin\bin\psaobsolete.dll");
 
-                ForeignMigratorCore.AssemblyLoader.LoadAssembly(backupDll);
-                ForeignMigratorCore.AssemblyLoader.LoadAssembly(obsoleteDll);
+                ixvarel.AssemblyLoader.LoadAssembly(backupDll);
+                ixvarel.AssemblyLoader.LoadAssembly(obsoleteDll);
             }
 
             return null != installDir;
+        }
+
+        /// <summary>
+        /// The version of the panel's backup library, admin\bin\psabackup.dll, which is the
+        /// format version of its dumps; null when the panel or the library is not found.
+        /// </summary>
+        public static Version getPSABUVersion()
+        {
+            string installDir = getPSAInstallDir();
+            string backupDll = installDir == null ? null : Path.Combine(installDir, @"admin\bin\psabackup.dll");
+            if (backupDll == null || !File.Exists(backupDll))
+                return null;
+            return System.Reflection.AssemblyName.GetAssemblyName(backupDll).Version;
         }
 
         public static string getPSAInstallDir()

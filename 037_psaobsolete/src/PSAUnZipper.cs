@@ -25,6 +25,7 @@ namespace psaobsolete
         /// reading moves on to another volume.
         /// </summary>
         ZipInputStream m_file = null;
+        Stream m_volume = null;
         string m_fileName = null;
         
         /// <summary>
@@ -64,8 +65,8 @@ namespace psaobsolete
             // volume.
             m_currentEntryIndex = -1;
 
-            Stream newFile = File.OpenRead(fileName);
-            m_file = new ZipInputStream(newFile);
+            m_volume = File.OpenRead(fileName);
+            m_file = new ZipInputStream(m_volume);
         }
 
         /// <summary>
@@ -77,15 +78,11 @@ namespace psaobsolete
         {
             m_entriesLocators.Clear();
 
-            using (Stream newFile = File.OpenRead(fileName))
-            using (ZipInputStream curFile = new ZipInputStream(newFile))
+            using (ZipFile curFile = new ZipFile(fileName))
             {
-                ZipEntry entry = curFile.GetFirstCentralZipEntry();
-                while (entry != null)
+                foreach (ZipEntry entry in curFile)
                 {
                     m_entriesLocators.Add(new EntryLocator(entry.Offset, entry.ExternalFileAttributes));
-
-                    entry = curFile.GetNextCentralZipEntry();
                 }
             }
         }
@@ -200,11 +197,13 @@ namespace psaobsolete
                     }
                     EntryLocator entryLocator = (EntryLocator)m_entriesLocators[m_currentEntryIndex];
 
-                    // Seeking to the recorded offset makes GetNextEntry read that entry's local
-                    // header. Only the offsets from scanEntries are used to walk the archive.
-                    m_file.Position = entryLocator.Position;
+                    // Seeking the volume to the recorded offset makes GetNextEntry of a fresh reader
+                    // read that entry's local header. Only the offsets from scanEntries are used to
+                    // walk the archive.
+                    m_volume.Position = entryLocator.Position;
+                    m_file = new ZipInputStream(m_volume);
 
-                    m_entry = m_file.GetNextEntry(false);
+                    m_entry = m_file.GetNextEntry();
 
                     // The attributes from the central directory are copied back onto the entry, so
                     // currentFileIsDirectory also sees directory entries that were marked only by

@@ -33,6 +33,7 @@ namespace WinAgent
 		public void Init(string sessionFolder)
 		{
 			m_sessionKey = new Guid(Path.GetFileName(sessionFolder));
+			AppDomain.CurrentDomain.SetData("SessionFolder", sessionFolder);
 			Logger.AddLogWriter(new ixvarel.Logger.TraceFileLogWriter("SessionLog", Path.Combine(sessionFolder, SessionLogFileName)));
 			Logger.Debug("Session agent started", sessionFolder);
 		}

@@ -40,16 +40,16 @@ namespace ForeignMigratorCore
 		public void ExtractTgzArchiveContents(string tgz, string dir)
 		{
 			using (Stream gz = new GZipInputStream(File.OpenRead(tgz)))
-			using (TarArchive tar = TarArchive.CreateInputTarArchive(gz, System.Text.Encoding.UTF8))
+			using (TarArchive tar = TarArchive.CreateInputTarArchive(gz))
 			{
-				tar.ExtractContents(dir, false);
+				tar.ExtractContents(dir);
 			}
 		}
 
 		private static TarArchive openForWrite(string tgz)
 		{
 			Stream gz = new GZipOutputStream(File.Create(tgz));
-			return TarArchive.CreateOutputTarArchive(gz, System.Text.Encoding.UTF8);
+			return TarArchive.CreateOutputTarArchive(gz);
 		}
 
 		public void Dispose() { }
