@@ -17,7 +17,13 @@ namespace FTPMigrMng
 
 		CreateUser,
 
-		Skip
+		Skip,
+
+		// Options of a second version of this enum that this one lacked; the names above keep
+		// their values.
+		Migrate,
+
+		CreateFTPUser
 	}
 
 	/// <summary>
@@ -38,7 +44,14 @@ namespace FTPMigrMng
 		/// <summary>
 		/// Leave as is and do not backup/restore it.
 		/// </summary>
-		Skip
+		Skip,
+
+		// Options of a second version of this enum that this one lacked.
+		Overwrite,
+
+		NewFileName,
+
+		NewFolderName
 	}
 
 	public class FtpMigratorConfig
@@ -372,6 +385,12 @@ namespace FTPMigrMng
 	public class FtpMigrMng
 	{
 		private FtpDomains m_domains=new FtpDomains();
+
+		// Providers are loaded on first use, as nothing else loads them.
+		static FtpMigrMng()
+		{
+			ReloadProviders();
+		}
 
 		/// <summary>
 		/// Reload FTP providers

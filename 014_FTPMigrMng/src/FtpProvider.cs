@@ -5,6 +5,7 @@ using System.Collections;
 using System.Runtime.Serialization;
 using System.Collections.Specialized;
 using ForeignMigratorCore;
+using ixvarel;
 
 
 namespace FTPMigrMng
@@ -85,6 +86,22 @@ namespace FTPMigrMng
 		protected FtpProviderServerException(SerializationInfo info, StreamingContext context):base(info, context)
 		{
 		}		
+	}
+
+	/// <summary>
+	/// Capabilities combine, e.g. 0x03 means domain list and backup.
+	/// </summary>
+	[Flags]
+	public enum FTPProviderFlags
+	{
+		///<summary>Provider can return list of domains</summary>
+		CanDomainList	= 0x00000001,
+		///<summary>Provider can backup settings</summary>
+		CanBackup		= 0x00000002,
+		///<summary>Provider can restore settings</summary>
+		CanRestore		= 0x00000004,
+		///<summary>Provider can check existing of exact domain</summary>
+		CanCheckDomain	= 0x00000008
 	}
 
 	/// <summary>
@@ -648,7 +665,7 @@ namespace FTPMigrMng
 											    if ( dataPath.Length > key.Length &&
 												    string.Compare(key, 0, dataPath, 0, key.Length, true)==0 )
 											    {
-												    destFolder = Path.Combine( dirsMap[key] , dataPath.Substring(key.Length) );
+												    destFolder = Path.Combine( dirsMap[key] , dataPath.Substring(key.Length).TrimStart('\\', '/') );
 
 												    if ( Directory.Exists( Path.Combine(BackupPath, destFolder) ) )
 												    {
