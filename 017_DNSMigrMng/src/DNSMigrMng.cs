@@ -22,6 +22,7 @@ namespace DNSMigrMng
 		#region Static members
 		static DnsMigrMng()
 		{
+			ReloadProviders();
 		}
 
 		public static void ReloadProviders()

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using ForeignMigratorCore;
+using ixvarel;
 using System.Diagnostics;
 
 namespace DNSMigrMng

@@ -278,7 +278,7 @@ namespace DNSMigrMng
 			{
 				if (str != DnsRecordType.Unknown.ToString())
 				{
-					Type type = Assembly.GetCallingAssembly().GetType(string.Format("DNSMigrMng.DnsRecords.{0}Record", str), false, true);
+					Type type = typeof(DnsRecord).Assembly.GetType(string.Format("DNSMigrMng.DnsRecords.{0}Record", str), false, true);
 					if (type != null)
 					{
 						if (type.IsAbstract || !type.IsSubclassOf(typeof(DnsRecord)))

@@ -146,7 +146,8 @@ namespace DNSMigrMng
 		/// </summary>
 		/// <param name="Text">Line in standard format</param>
 		/// <returns>DNS record or null</returns>
-		public static DnsRecord DnsRecordFromStdString(string Text)
+		/// <param name="defaultTTL">TTL of a line that gives none ($TTL of the zone file), or null</param>
+		public static DnsRecord DnsRecordFromStdString(string Text, string defaultTTL = null)
 		{
 			try
 			{
@@ -184,7 +185,7 @@ namespace DNSMigrMng
 				}
 				if (tmp == null)
 				{
-					tmp = TTLValue.DefaultTTL.ToString();
+					tmp = defaultTTL != null ? defaultTTL : TTLValue.DefaultTTL.ToString();
 				}
 				Type type1 = DnsRecord.GetDnsRecordType(type);
 				if (type1 != null)
@@ -249,7 +250,15 @@ namespace DNSMigrMng
 		/// <returns>Line without comment</returns>
 		private static string killComments(string text)
 		{
-			int begin = text.IndexOf(';');
+			int begin = -1;
+			bool quoted = false;
+			for (int i = 0; i < text.Length && begin < 0; i++)
+			{
+				if (text[i] == '"' && (i == 0 || text[i - 1] != '\\'))
+					quoted = !quoted;
+				else if (text[i] == ';' && !quoted)
+					begin = i;
+			}
 			if (begin >= 0)
 			{
 				text = text.Substring(0, begin).TrimEnd(new char[0]);
@@ -437,13 +446,9 @@ namespace DNSMigrMng
 							line = line.Replace("@", zone.Name);
 							try
 							{
-								DnsRecord record = DnsRecordFromStdString(line);
+								DnsRecord record = DnsRecordFromStdString(line, defaultTTL);
 								if (record != null)
 								{
-									if (defaultTTL != null)
-									{
-										record.SetValue("TTL", defaultTTL);
-									}
 									zone.AddDnsRecord(record);
 									owner = record.Name;
 								}

@@ -546,10 +546,9 @@ namespace DNSMigrMng
 				if ( r.RecordType != DnsRecordType.SOA )
 				{
 					string rec = r.ToDnsString( this, false, false, false );
-					// Space runs are collapsed, then each space becomes a tab. Any space inside
-					// quoted data such as TXT is tabbed as well.
+					// Space runs are collapsed; spaces stay spaces, so quoted data such as TXT keeps
+					// them.
 					rec = DnsStringReader.KillSpaces( rec );
-					rec = rec.Replace( ' ', '\t' );
                     rec = String.Format( "{0}\t\t{1}\t{2}", r.GetNameToFDQN( this ), r.RecordType.ToString(), rec );
 					writer.WriteLine( rec );
 				}
