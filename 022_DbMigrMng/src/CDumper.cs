@@ -309,9 +309,9 @@ namespace DbMigrMng
 
             // Stores the path relative to the database dump folder, e.g.
             // "C:\D\DbMigrator\X\Y\a.tgz" under "C:\D\DbMigrator\X\Y" gives "a.tgz" once the
-            // leading backslash is dropped.
+            // leading separator is dropped.
             string fileName = filePath.Substring(dbDumpPath.Length);
-            if ((fileName.Length > 0) && fileName.StartsWith(@"\"))
+            if ((fileName.Length > 0) && fileName[0] == Path.DirectorySeparatorChar)
             {
                 fileName = fileName.Substring(1);
             }
@@ -433,9 +433,9 @@ namespace DbMigrMng
 
         public void AddFile(string filePath)
         {
-            // get long file name
+            // get long file name (a Windows call; other systems have no short names)
 
-            int size = GetLongPathName(filePath, IntPtr.Zero, 0);
+            int size = Path.DirectorySeparatorChar == '\\' ? GetLongPathName(filePath, IntPtr.Zero, 0) : 0;
 
             IntPtr ptr;
             if (size > 0)

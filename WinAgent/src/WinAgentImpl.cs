@@ -12,13 +12,14 @@ namespace WinAgent
 	/// <summary>
 	/// The agent of one migration session, living in the session's AppDomain. It finds the
 	/// migrator platforms (IMigratorPlatform classes of the *MigratorPlatform.dll assemblies
-	/// beside it) and hands out the agents of the detected ones.
+	/// beside it) and hands out the agents of the detected ones, and the database agent.
 	/// </summary>
 	public class WinAgentImpl : MarshalByRefObject
 	{
 		public const string SessionLogFileName = "SessionLog.txt";
 
 		private Guid m_sessionKey;
+		private string m_sessionFolder;
 		private ArrayList m_platforms;
 
 		public override object InitializeLifetimeService()
@@ -33,6 +34,7 @@ namespace WinAgent
 		public void Init(string sessionFolder)
 		{
 			m_sessionKey = new Guid(Path.GetFileName(sessionFolder));
+			m_sessionFolder = sessionFolder;
 			Logger.AddLogWriter(new ixvarel.Logger.TraceFileLogWriter("SessionLog", Path.Combine(sessionFolder, SessionLogFileName)));
 			Logger.Debug("Session agent started", sessionFolder);
 		}
@@ -69,6 +71,9 @@ namespace WinAgent
 		/// </summary>
 		public IAgent SelectAgent(string platformId)
 		{
+			// The database agent is no panel: it is asked for by its id, never detected.
+			if (String.Compare(DatabaseAgent.DatabaseAgentImpl.DatabaseAgentId, platformId, true) == 0)
+				return new AgentProxy(new DatabaseAgent.DatabaseAgentImpl(m_sessionFolder));
 			foreach (IMigratorPlatform platform in DetectedPlatforms)
 			{
 				if (String.Compare(platform.PlatformID, platformId, true) == 0)

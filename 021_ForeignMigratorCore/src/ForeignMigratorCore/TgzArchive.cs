@@ -19,8 +19,11 @@ namespace ForeignMigratorCore
 		{
 			using (TarArchive tar = openForWrite(tgz))
 			{
-				tar.RootPath = Path.GetDirectoryName(Path.GetFullPath(file)).Replace('\\', '/');
-				tar.WriteEntry(TarEntry.CreateEntryFromFile(Path.GetFullPath(file)), false);
+				// Named here: a RootPath is not stripped from a file under the current folder,
+				// whose entry name SharpZipLib makes relative to that folder.
+				TarEntry entry = TarEntry.CreateEntryFromFile(Path.GetFullPath(file));
+				entry.Name = Path.GetFileName(file);
+				tar.WriteEntry(entry, false);
 			}
 		}
 
