@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.IO;
+using ixvarel;
 
 namespace ForeignMigratorCore
 {

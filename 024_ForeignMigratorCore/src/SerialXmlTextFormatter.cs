@@ -441,7 +441,7 @@ namespace ForeignMigratorCore
                     // A badly formatted number is passed on as more than a warning; other failures
                     // are passed on as warnings only.
                     bool warningOnly = !(ex is System.FormatException);
-                    Msc.HandleException(ex2, warningOnly, true);
+                    Msc.HandleException(ex2, !warningOnly, true);
                 }
             }
         }

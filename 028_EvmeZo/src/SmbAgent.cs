@@ -1,8 +1,5 @@
 using System;
 using ForeignMigratorCore;
-using PSA_Dump_Agent;
-using ForeignMigratorCommon;
-using ZalnotorBackup;
 
 namespace EvmeZo
 {

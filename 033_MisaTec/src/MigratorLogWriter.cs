@@ -13,20 +13,20 @@ namespace MisaTec
         }
 
         /// <summary>
-        /// Maps backup log levels to migrator levels; Verbose and any unknown level go to Debug,
-        /// and Audit goes to Admin.
+        /// Maps backup log levels to migrator levels; Trace (the backup library's Verbose) and any
+        /// unknown level go to Debug, and Admin (its Audit) goes to Admin.
         /// </summary>
         protected override void physicalWrite(LogLevel level, DateTime date, string message, string details)
         {
             switch (level)
             {
-                case LogLevel.Verbose:
+                case LogLevel.Trace:
                     Logger.Debug(message, details);
                     break;
                 case LogLevel.Debug:
                     Logger.Debug(message, details);
                     break;
-                case LogLevel.Normal:
+                case LogLevel.Info:
                     Logger.Info(message, details);
                     break;
                 case LogLevel.Warning:
@@ -35,7 +35,7 @@ namespace MisaTec
                 case LogLevel.Error:
                     Logger.Error(message, details);
                     break;
-                case LogLevel.Audit:
+                case LogLevel.Admin:
                     Logger.Admin(message, details);
                     break;
                 default:

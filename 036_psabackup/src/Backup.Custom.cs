@@ -1,7 +1,5 @@
 using System;
 using System.Security;
-using Scheduler;
-using psabackupfile;
 
 namespace psabackup {
 	/// <summary>

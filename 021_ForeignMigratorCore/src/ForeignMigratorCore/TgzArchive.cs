@@ -18,10 +18,7 @@ namespace ForeignMigratorCore
 		public void CreateTgzArchiveFromSingleFile(string tgz, string file, bool append)
 		{
 			using (TarArchive tar = openForWrite(tgz))
-			{
-				tar.RootPath = Path.GetDirectoryName(Path.GetFullPath(file)).Replace('\\', '/');
-				tar.WriteEntry(TarEntry.CreateEntryFromFile(Path.GetFullPath(file)), false);
-			}
+				writeEntry(tar, Path.GetFullPath(file), Path.GetFileName(file));
 		}
 
 		/// <summary>
@@ -30,11 +27,23 @@ namespace ForeignMigratorCore
 		public void CreateTgzArchiveFromDirectory(string tgz, string dir, bool append)
 		{
 			using (TarArchive tar = openForWrite(tgz))
-			{
-				tar.RootPath = Path.GetFullPath(dir).Replace('\\', '/');
 				foreach (string f in Directory.GetFileSystemEntries(dir))
-					tar.WriteEntry(TarEntry.CreateEntryFromFile(Path.GetFullPath(f)), true);
-			}
+					writeEntry(tar, Path.GetFullPath(f), Path.GetFileName(f));
+		}
+
+		/// <summary>
+		/// Writes path as name, a folder with its contents. The names are set here: TarEntry's own
+		/// are relative to the current folder, or absolute, whatever RootPath says.
+		/// </summary>
+		private static void writeEntry(TarArchive tar, string path, string name)
+		{
+			TarEntry entry = TarEntry.CreateEntryFromFile(path);
+			bool isDir = Directory.Exists(path);
+			entry.Name = isDir ? name + "/" : name;
+			tar.WriteEntry(entry, false);
+			if (isDir)
+				foreach (string f in Directory.GetFileSystemEntries(path))
+					writeEntry(tar, f, name + "/" + Path.GetFileName(f));
 		}
 
 		public void ExtractTgzArchiveContents(string tgz, string dir)
