@@ -75,11 +75,15 @@ namespace WinAgentWebSrv {
         }
 
         private void readStdHeaders() {
+            waitForContent(delegate { return m_ContentOffset > 0; });
+        }
+
+        private void waitForContent(Func<bool> received) {
             int Tries = 0;
             // Tries counts only polls that found no new data, so the limit is 10 empty polls of
             // 100 ms, about one second of silence. A client that keeps sending keeps the loop
             // going.
-            while (m_ContentOffset <= 0 && Tries < 10) {
+            while (!received() && Tries < 10) {
                 if (!readContent()) {
                     System.Threading.Thread.Sleep(100);
                     Tries++;
@@ -443,13 +447,7 @@ namespace WinAgentWebSrv {
             if (m_bodyPosition < m_ContentOffset) {
                 m_bodyPosition = m_ContentOffset;
             }
-            int Tries = 0;
-            while (m_inputStream.Length <= m_bodyPosition && Tries < 10) {
-                if (!readContent()) {
-                    System.Threading.Thread.Sleep(100);
-                    Tries++;
-                }
-            }
+            waitForContent(delegate { return m_inputStream.Length > m_bodyPosition; });
             int count = (int)m_inputStream.Length - m_bodyPosition;
 
             if (count > 0) {

@@ -40,6 +40,7 @@ namespace PleskBackupMigratorCore
 		{
 			using (PSAMySQLDatabase db = openDatabase())
 			{
+				loadDomainIds(db);
 				StringBuilder sb = new StringBuilder();
 				using (XmlWriter w = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true }))
 				{
@@ -87,6 +88,7 @@ namespace PleskBackupMigratorCore
 			ArrayList exclusive = new ArrayList();
 			using (PSAMySQLDatabase db = openDatabase())
 			{
+				loadDomainIds(db);
 				foreach (string login in clients)
 				{
 					foreach (DataRow ip in db.query("SELECT IP_Addresses.ip_address, ip_pool.type FROM clients, ip_pool, IP_Addresses " +
@@ -153,11 +155,17 @@ namespace PleskBackupMigratorCore
 
 		private PSAMySQLDatabase openDatabase()
 		{
-			PSAMySQLDatabase db = (PSAMySQLDatabase)Activator.CreateInstance(getDatabaseAccessorType());
+			return (PSAMySQLDatabase)Activator.CreateInstance(getDatabaseAccessorType());
+		}
+
+		/// <summary>
+		/// Fills m_domainIds, which the domain IP query of a panel version may read.
+		/// </summary>
+		private void loadDomainIds(PSAMySQLDatabase db)
+		{
 			m_domainIds.Clear();
 			foreach (DataRow row in db.query("SELECT id, name FROM domains").Rows)
 				m_domainIds[Convert.ToString(row["name"])] = row["id"];
-			return db;
 		}
 
 		private string lookup(string sql, string value)
