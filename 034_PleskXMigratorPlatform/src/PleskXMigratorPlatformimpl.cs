@@ -17,7 +17,7 @@ namespace PleskXMigratorPlatform
             if (PsaUtils.getPSAInstallDir() != null)
             {
                 Logger.Debug("Init AssemblyLoader for Plesk");
-                ForeignMigratorCore.AssemblyLoader.Init();
+                ixvarel.AssemblyLoader.Init();
             }
         }
 

@@ -14,19 +14,9 @@ namespace DatabaseAgent
 	public class DatabaseAgentImpl : IAgent
 	{
 		public const string DatabaseAgentId = "{945DB96E-1E5D-4495-B717-23225A31483F}";
-		/// <summary>
-		/// The folder, in the session folder, of a dump whose description names none.
-		/// </summary>
-		public const string DumpFolderName = "DatabaseDump";
 
 		AgentStatus m_status;
 		MigrationParameters m_migrParams;
-		string m_sessionFolder;
-
-		public DatabaseAgentImpl(string sessionFolder)
-		{
-			m_sessionFolder = sessionFolder;
-		}
 
 		public DumpDescription InitializeDump(DumpDescription dumpDesc)
 		{
@@ -55,8 +45,6 @@ namespace DatabaseAgent
 
 			Logger.Debug(String.Format("DatabaseAgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
 			m_status = AgentStatus.Busy;
-			if (dumpDesc.m_RemoteNativeDumpDirectory == null)
-				dumpDesc.m_RemoteNativeDumpDirectory = Path.Combine(m_sessionFolder, DumpFolderName);
 			Directory.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
 
 			DbMigrMng.DbMigrMng mng = new DbMigrMng.DbMigrMng();

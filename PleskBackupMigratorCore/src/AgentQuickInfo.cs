@@ -147,10 +147,19 @@ namespace PleskBackupMigratorCore
 			}
 			XmlDocument sel = new XmlDocument();
 			sel.LoadXml(selectedAccounts);
-			foreach (XmlNode name in sel.SelectNodes("//client/name"))
-				clients.Add(name.InnerText.Trim());
-			foreach (XmlNode name in sel.SelectNodes("//domain/name"))
-				domains.Add(name.InnerText.Trim());
+			clients = SelectedNames(sel, "client");
+			domains = SelectedNames(sel, "domain");
+		}
+
+		/// <summary>
+		/// The names of a selection's elements of one kind (client, domain, reseller), in their order.
+		/// </summary>
+		public static ArrayList SelectedNames(XmlDocument selection, string element)
+		{
+			ArrayList names = new ArrayList();
+			foreach (XmlNode name in selection.SelectNodes("//" + element + "/name"))
+				names.Add(name.InnerText.Trim());
+			return names;
 		}
 
 		private PSAMySQLDatabase openDatabase()

@@ -27,8 +27,7 @@ namespace PleskBackupMigratorCore
 
 	/// <summary>
 	/// Prepares the dump of a selection (the quick-info form; null for everything) with a backup
-	/// engine, in the dump folder of the description: m_RemoteNativeDumpDirectory, which is set to
-	/// a folder of the session, named after the platform, when unset.
+	/// engine, in the dump folder of the description: m_RemoteNativeDumpDirectory.
 	/// </summary>
 	public class DumpWriter
 	{
@@ -45,8 +44,6 @@ namespace PleskBackupMigratorCore
 		{
 			ArrayList clients, domains;
 			m_quickInfo.ParseSelection(selectedAccounts, out clients, out domains);
-			if (dumpDesc.m_RemoteNativeDumpDirectory == null)
-				dumpDesc.m_RemoteNativeDumpDirectory = Path.Combine((string)AppDomain.CurrentDomain.GetData("SessionFolder"), dumpDesc.m_SourcePlatformID);
 			string dir = dumpDesc.m_RemoteNativeDumpDirectory;
 			Directory.CreateDirectory(dir);
 			m_backupDump.PreProcessDump(dir);

@@ -35,7 +35,6 @@ namespace WinAgent
 		{
 			m_sessionKey = new Guid(Path.GetFileName(sessionFolder));
 			m_sessionFolder = sessionFolder;
-			AppDomain.CurrentDomain.SetData("SessionFolder", sessionFolder);
 			Logger.AddLogWriter(new ixvarel.Logger.TraceFileLogWriter("SessionLog", Path.Combine(sessionFolder, SessionLogFileName)));
 			Logger.Debug("Session agent started", sessionFolder);
 		}
@@ -74,11 +73,11 @@ namespace WinAgent
 		{
 			// The database agent is no panel: it is asked for by its id, never detected.
 			if (String.Compare(DatabaseAgent.DatabaseAgentImpl.DatabaseAgentId, platformId, true) == 0)
-				return new AgentProxy(new DatabaseAgent.DatabaseAgentImpl(m_sessionFolder));
+				return new AgentProxy(new DatabaseAgent.DatabaseAgentImpl(), m_sessionFolder);
 			foreach (IMigratorPlatform platform in DetectedPlatforms)
 			{
 				if (String.Compare(platform.PlatformID, platformId, true) == 0)
-					return new AgentProxy(platform.GetAgent(m_sessionKey));
+					return new AgentProxy(platform.GetAgent(m_sessionKey), m_sessionFolder);
 			}
 			throw new ApplicationException(String.Format("Platform '{0}' is not detected on this host.", platformId));
 		}
@@ -139,15 +138,18 @@ namespace WinAgent
 	}
 
 	/// <summary>
-	/// Hands an agent's calls on across the AppDomain boundary.
+	/// Hands an agent's calls on across the AppDomain boundary. A dump whose description names no
+	/// folder goes to the folder of the session named after the platform.
 	/// </summary>
 	public class AgentProxy : MarshalByRefObject, IAgent
 	{
 		private IAgent m_agent;
+		private string m_sessionFolder;
 
-		public AgentProxy(IAgent agent)
+		public AgentProxy(IAgent agent, string sessionFolder)
 		{
 			m_agent = agent;
+			m_sessionFolder = sessionFolder;
 		}
 
 		public override object InitializeLifetimeService()
@@ -157,7 +159,14 @@ namespace WinAgent
 
 		public DumpDescription InitializeDump(DumpDescription dumpDesc) { return m_agent.InitializeDump(dumpDesc); }
 		public Version AgentVersion { get { return m_agent.AgentVersion; } }
-		public DumpDescription PrepareDump(DumpDescription dumpDesc, string selectedAccounts) { return m_agent.PrepareDump(dumpDesc, selectedAccounts); }
+
+		public DumpDescription PrepareDump(DumpDescription dumpDesc, string selectedAccounts)
+		{
+			if (dumpDesc != null && dumpDesc.m_RemoteNativeDumpDirectory == null)
+				dumpDesc.m_RemoteNativeDumpDirectory = Path.Combine(m_sessionFolder, dumpDesc.m_SourcePlatformID);
+			return m_agent.PrepareDump(dumpDesc, selectedAccounts);
+		}
+
 		public string PlatformID { get { return m_agent.PlatformID; } }
 		public bool Initialize(MigrationParameters param) { return m_agent.Initialize(param); }
 		public AgentStatus Status { get { return m_agent.Status; } }

@@ -71,7 +71,7 @@ namespace Agent.Tests
 
 		private string dumpFolder
 		{
-			get { return Path.Combine(m_agent.Folder, "Sessions", m_sid, "DatabaseDump"); }
+			get { return Path.Combine(m_agent.Folder, "Sessions", m_sid, Db); }
 		}
 
 		[Fact]

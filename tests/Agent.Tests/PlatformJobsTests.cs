@@ -13,12 +13,14 @@ namespace Agent.Tests
 	/// <summary>
 	/// The migrator platforms and their agents on the panel stand-in (stubs/panel): sample clients
 	/// alice (alpha.example, beta.example on shared 192.0.2.10) and bob (gamma.example on
-	/// exclusive 192.0.2.20).
+	/// exclusive 192.0.2.20); a 9.x panel adds the administrator (owner of alice, bob and
+	/// admin.example) and the reseller rita (rita.example on exclusive 192.0.2.30, client carol).
 	/// </summary>
 	public class PlatformJobsTests
 	{
 		public const string P811 = "{5867E902-745C-4986-999E-CD84B1CDE539}";
 		public const string P75 = "{AE034BEC-1FFA-C004-7A03-498637D74E55}";
+		public const string PX = "{3A443229-0EA2-4b75-96B4-247BA11BDF62}";
 
 		public static readonly string[][] Versions =
 		{
@@ -29,6 +31,8 @@ namespace Agent.Tests
 			new[] { "8.2.0", "{0A418418-A638-4191-A7A5-AF46A8A4D6B3}" },
 			new[] { "8.3.0", "{9F933F03-FBF1-4058-816B-D531946C3D22}" },
 			new[] { "8.4.0", "{725D9456-8DD2-4e8d-8CEE-E13F0F0858A9}" },
+			new[] { "9.0.0", PX },
+			new[] { "9.2.0", PX },
 		};
 
 		internal static void SetPanel(string version)
@@ -62,6 +66,8 @@ namespace Agent.Tests
 					XmlElement info = agent.Call("GetHostInfo", "SessionId", sid);
 					Assert.Equal(new[] { v[1] }, info.GetElementsByTagName("PlatformId").Cast<XmlNode>().Select(n => n.InnerText));
 				}
+				SetPanel("9.1.0");
+				Assert.Empty(agent.Call("GetHostInfo", "SessionId", sid).GetElementsByTagName("PlatformId").Cast<XmlNode>());
 				SetPanel("remove");
 				Assert.Empty(agent.Call("GetHostInfo", "SessionId", sid).GetElementsByTagName("PlatformId").Cast<XmlNode>());
 			}
@@ -96,6 +102,41 @@ namespace Agent.Tests
 				Assert.Equal(new[] { "alice" }, info.SelectNodes("/backup/client/@login").Cast<XmlNode>().Select(n => n.Value));
 				Assert.Equal(new[] { "alpha.example", "beta.example" }, info.SelectNodes("//domain/@name").Cast<XmlNode>().Select(n => n.Value));
 				Assert.Contains("client (nobody) isn't found in database", File.ReadAllText(Path.Combine(agent.Folder, "Sessions", sid, WinAgentImpl.SessionLogFileName)));
+			}
+		}
+
+		[Fact]
+		public void QuickInfoAndBackupOf9xResellersClientsAndDomains()
+		{
+			SetPanel("9.0.0");
+			using (AgentHost agent = new AgentHost())
+			{
+				string sid = open(agent);
+				XmlDocument qi = new XmlDocument();
+				qi.LoadXml(AgentHost.Field(agent.Call("GetQuickInfoXml", "SessionId", sid, "PlatformId", PX), "QuickInfoXml"));
+				Assert.Equal("192.0.2.10", qi.SelectSingleNode("/*/reseller[name='rita']/clients/client[name='carol']/domains/domain[name='carol.example']/ip/shared/source").InnerText);
+				Assert.Equal("192.0.2.30", qi.SelectSingleNode("/*/reseller[name='rita']/domains/domain[name='rita.example']/ip/exclusive/source").InnerText);
+				Assert.Equal(new[] { "alice", "bob" }, qi.SelectNodes("/*/client/name").Cast<XmlNode>().Select(n => n.InnerText));
+				Assert.Equal("192.0.2.10", qi.SelectSingleNode("/*/domain[name='admin.example']/ip/shared/source").InnerText);
+
+				agent.Call("BackupPlatform", "SessionId", sid, "PlatformId", PX, "SelectedAccounts", "<migration-objects-list><reseller><name>rita</name></reseller>"
+					+ "<client><name>alice</name></client><client><name>nobody</name></client><domain><name>admin.example</name></domain></migration-objects-list>");
+				string file = agent.Call("GetPlatformDumpFiles", "SessionId", sid, "PlatformId", PX).GetElementsByTagName("string").Cast<XmlNode>().Single().InnerText;
+				byte[] dump = agent.ReadInChunks(100, offset => agent.Call("GetPlatformDumpFile", "SessionId", sid, "PlatformId", PX, "FileName", file, "Offset", offset, "Length", 100));
+				string path = Path.Combine(agent.Folder, "Sessions", sid, PX, file);
+				Assert.Equal(File.ReadAllBytes(path), dump);
+				XmlDocument info = new XmlDocument();
+				info.Load(path);
+				Assert.Equal(new[] { "rita", "carol", "alice" }, info.SelectNodes("//reseller/@name|//client/@name").Cast<XmlNode>().Select(n => n.Value));
+				Assert.Equal(new[] { "rita.example", "carol.example", "alpha.example", "beta.example", "admin.example" },
+					info.SelectNodes("//domain/@name").Cast<XmlNode>().Select(n => n.Value));
+				Assert.Contains("client (nobody) isn't found in database", File.ReadAllText(Path.Combine(agent.Folder, "Sessions", sid, WinAgentImpl.SessionLogFileName)));
+
+				// The filter leaves the accounts out; the objects of the first dump are dumped again.
+				agent.Call("BackupPlatform", "SessionId", sid, "PlatformId", PX, "SelectedAccounts",
+					"<migration-objects-list filter='BackupDomainsOnlyFilter'><client><name>alice</name></client><domain><name>admin.example</name></domain></migration-objects-list>");
+				info.Load(path);
+				Assert.Equal("<domain name=\"admin.example\" ip=\"192.0.2.10\" />", info.DocumentElement.InnerXml);
 			}
 		}
 
