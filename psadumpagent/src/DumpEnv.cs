@@ -82,7 +82,12 @@ namespace psadumpagent
 					string[] resellers = m_structure.GetResellers();
 					foreach (string reseller in m_resellers.Of(() => resellers))
 					{
-						XmlElement element = Array.IndexOf(resellers, reseller) < 0 ? notFound("reseller", reseller) : dumpAccount(root, "reseller", reseller);
+						if (Array.IndexOf(resellers, reseller) < 0)
+						{
+							notFound("reseller", reseller);
+							continue;
+						}
+						XmlElement element = dumpAccount(root, "reseller", reseller);
 						if (element != null)
 							foreach (string client in m_structure.GetClients(reseller))
 								dumpAccount(element, "client", client);
@@ -150,10 +155,9 @@ namespace psadumpagent
 			return element;
 		}
 
-		private static XmlElement notFound(string kind, string name)
+		private static void notFound(string kind, string name)
 		{
 			Logger.Warning(String.Format("{0} ({1}) isn't found in database", kind, name));
-			return null;
 		}
 
 		/// <summary>
