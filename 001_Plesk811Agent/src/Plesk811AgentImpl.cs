@@ -76,8 +76,16 @@ namespace Plesk811Agent
             // The dump engine is rebuilt on every call, so no writer state carries over between
             // preparations.
             initDumpEngine();
-            // If GetDump throws, the status stays Busy, because nothing resets it on failure.
-            dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            try
+            {
+                dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            }
+            catch
+            {
+                // A failed dump leaves the agent idle, not busy.
+                m_status = AgentStatus.Idle;
+                throw;
+            }
 
             m_status = AgentStatus.Ready;
 

@@ -70,10 +70,17 @@ namespace Plesk80Agent
       // Initialize must run first or both engines get a null quick-info object.
       initDumpEngine();
       
-      dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+      try
+      {
+        dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+      }
+      catch
+      {
+        // A failed dump leaves the agent idle, not busy.
+        m_status = ForeignMigratorCore.AgentStatus.Idle;
+        throw;
+      }
       
-      // Stays at Creating if GetDump throws, since the status is only moved to Created after the
-      // writer returns.
       m_status = ForeignMigratorCore.AgentStatus.Ready;
 
       Logger.Debug("Plesk80AgentImpl::PrepareDump finished");

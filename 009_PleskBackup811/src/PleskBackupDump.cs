@@ -153,6 +153,7 @@ namespace PleskBackup811
 					// after start returns.
 					m_task.runAsync();
 				}
+				File.Delete(warn_log);
 			}
 			catch (Exception ex)
 			{

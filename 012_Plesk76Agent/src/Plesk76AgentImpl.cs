@@ -60,13 +60,21 @@ namespace Plesk76Agent
                 throw new ArgumentNullException("dumpDesc");
 
             Logger.Debug(String.Format("Plesk76AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
-            // Status stays busy until GetDump returns; if GetDump throws, it is never set to
-            // finished and callers polling Status keep seeing busy.
+            // Status stays busy until GetDump returns or throws.
             m_status = AgentStatus.Busy;
             // Recreating the writer here keeps state from an earlier dump out of the next one.
             initDumpEngine();
 
-            dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            try
+            {
+                dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            }
+            catch
+            {
+                // A failed dump leaves the agent idle, not busy.
+                m_status = AgentStatus.Idle;
+                throw;
+            }
 
             m_status = AgentStatus.Ready;
             Logger.Debug("Plesk76AgentImpl::PrepareDump finished");

@@ -75,9 +75,18 @@ namespace PelriLin
 			// Each PrepareDump builds a fresh dump and writer, so nothing carries over between
 			// calls.
 			initDumpEngine();
-			dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+			try
+			{
+				dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+			}
+			catch
+			{
+				// A failed dump leaves the agent idle, not busy.
+				m_status = ForeignMigratorCore.AgentStatus.Idle;
+				throw;
+			}
 
-			// Completed is set only when GetDump returns. If it throws, Status stays DumpCreating.
+			// Ready is set only when GetDump returns.
 			m_status = ForeignMigratorCore.AgentStatus.Ready;
 
 			Logger.Debug("PelriLinImpl::PrepareDump finished");

@@ -85,9 +85,17 @@ namespace Plesk84Agent
             // null quick info. A fresh dump and writer are made on every call.
             initDumpEngine();
             
-            // If GetDump throws, the exception passes to the caller and Status stays RUNNING, not
-            // SUCCESS.
-            dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            // If GetDump throws, the exception passes to the caller and Status goes back to Idle.
+            try
+            {
+                dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            }
+            catch
+            {
+                // A failed dump leaves the agent idle, not busy.
+                m_status = AgentStatus.Idle;
+                throw;
+            }
             
             m_status = AgentStatus.Ready;
 

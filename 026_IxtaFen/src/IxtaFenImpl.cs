@@ -76,8 +76,17 @@ namespace IxtaFen
             // A fresh backup dump and writer are built on every call, so no state carries over
             // from an earlier PrepareDump.
             initDumpEngine();
-            dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
-            // Reached only when GetDump returns; if it throws, Status stays at AS_PrepareDump.
+            try
+            {
+                dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+            }
+            catch
+            {
+                // A failed dump leaves the agent idle, not busy.
+                m_status = AgentStatus.Idle;
+                throw;
+            }
+            // Reached only when GetDump returns.
             m_status = AgentStatus.Ready;
             Logger.Debug("IxtaFenImpl::PrepareDump finished");
 

@@ -75,8 +75,16 @@ namespace Plesk83Agent
 			m_status = AgentStatus.Busy;
 			// A fresh dump engine is built for each call, so nothing is kept from an earlier dump.
 			initDumpEngine();
-			dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
-			// If GetDump throws, the status stays at StatusPrepareDump.
+			try
+			{
+				dumpDesc = m_dumpWriter.GetDump(dumpDesc, selectedAccounts);
+			}
+			catch
+			{
+				// A failed dump leaves the agent idle, not busy.
+				m_status = AgentStatus.Idle;
+				throw;
+			}
 			m_status = AgentStatus.Ready;
 
 			Logger.Debug("Plesk83AgentImpl::PrepareDump finished");

@@ -208,6 +208,7 @@ namespace PleskBackup75
 					m_task.env = dumpEnv;
 					m_task.runAsync();
 				}
+				File.Delete(logFileName);
 			}
 			catch (Exception ex)
 			{

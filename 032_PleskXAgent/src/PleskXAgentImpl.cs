@@ -126,9 +126,17 @@ namespace PleskXAgent
             Logger.Logger.Debug(string.Format("Plesk90AgentImpl::PrepareDump selectedAccounts = {0}", selectedAccounts));
             // Callers polling Status see Busy for the whole length of the dump.
             m_status = AgentStatus.Busy;
-            // If Dump throws, the status stays Busy; Ready is set only after the dump
-            // returns.
-            dumpDesc = PsaInfo.Dump(dumpDesc, selectedAccounts);
+            // Ready is set only after the dump returns.
+            try
+            {
+                dumpDesc = PsaInfo.Dump(dumpDesc, selectedAccounts);
+            }
+            catch
+            {
+                // A failed dump leaves the agent idle, not busy.
+                m_status = AgentStatus.Idle;
+                throw;
+            }
             m_status = AgentStatus.Ready;
             Logger.Logger.Debug("Plesk90AgentImpl::PrepareDump finished");
 

@@ -103,15 +103,14 @@ namespace psabackup
             if (connParams == null)
                 throw new ArgumentNullException("connParams");
 
-            // m_host is set before the call, so a failed connect still overwrites the previous
-            // host while m_connParams keeps its old value.
-            m_host = host;
+            // m_host is set only after the call succeeds, so a failed connect keeps the previous
+            // connection's host for cancel and dispose.
 			NETRESOURCE NetRes = new NETRESOURCE();
 			NetRes.dwType = RESOURCETYPE_DISK;
 			NetRes.lpLocalName = null;
 			// A null resourceName yields just \\host, connecting at the machine level; the same
 			// rule is repeated in CancelNetworkConnection and RemoteName and must stay in step.
-			NetRes.lpRemoteName = "\\\\" + m_host + (resourceName != null ? ("\\" + resourceName) : "");
+			NetRes.lpRemoteName = "\\\\" + host + (resourceName != null ? ("\\" + resourceName) : "");
 			NetRes.lpProvider = null;
 
 			// Password comes before user name in this call's argument order.
@@ -123,6 +122,7 @@ namespace psabackup
                 // credentials may not be the ones in use; a later cancel still targets this name.
                 case ERROR_SESSION_CREDENTIAL_CONFLICT: // a session with the same remote already exists
                     m_connParams = connParams;
+                    m_host = host;
                     m_resourceName = resourceName; 
                     break;
 				default:

@@ -322,8 +322,8 @@ namespace WinAgentWebIntf
 		}
 
 		/// <summary>
-		/// Assemblies already loaded here are matched first, by their file name appearing anywhere
-		/// in the requested full name, so each DLL is loaded from disk once.
+		/// Assemblies already loaded here are matched first, by their file name being the requested
+		/// simple name, so each DLL is loaded from disk once.
 		/// </summary>
 		static Assembly assemblyResolver(object sender, ResolveEventArgs args)
 		{
@@ -335,7 +335,7 @@ namespace WinAgentWebIntf
 				{
 					asm = m_assemblies[i] as Assembly;
 
-					if (asm != null && args.Name.IndexOf(Path.GetFileNameWithoutExtension(asm.CodeBase)) >= 0)
+					if (asm != null && String.Compare(args.Name.Split(',')[0].Trim(), Path.GetFileNameWithoutExtension(asm.CodeBase), true) == 0)
 						return asm;
 				}
 			}

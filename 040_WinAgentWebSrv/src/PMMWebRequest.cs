@@ -35,6 +35,8 @@ namespace WinAgentWebSrv {
         private string m_queryString = null;
 
         private bool m_headerSent = false;
+        // Set when the runtime ends the request (EndOfRequest or CloseConnection).
+        private System.Threading.ManualResetEvent m_requestEnded = new System.Threading.ManualResetEvent(false);
 
         public PMMWebRequest(Socket InputSocket)
             : base(String.Empty, String.Empty, null) {
@@ -62,6 +64,8 @@ namespace WinAgentWebSrv {
                 Logger.Debug("Content Length:", getContentLength().ToString());
 
                 HttpRuntime.ProcessRequest(this);
+                // The runtime may queue the request or finish it on another thread.
+                m_requestEnded.WaitOne();
 
             } else {
                 Logger.Debug("ProcessWebRequest invalid request path.", m_path);
@@ -69,7 +73,7 @@ namespace WinAgentWebSrv {
             }
             Logger.Debug("ProcessWebRequest FlushResponse");
             // Both branches end with the final flush, which sends the buffered response and closes
-            // the socket.
+            // the socket, once the runtime has ended the request.
             this.FlushResponse(true);
             Logger.Debug("ProcessWebRequest ednded");
         }
@@ -114,11 +118,14 @@ namespace WinAgentWebSrv {
                 try {
                     logCall("Dispose");
                     m_socket.Shutdown(SocketShutdown.Both);
+                } catch (Exception ex) {
+                    Logger.IgnoreError(ex);
+                } finally {
+                    // A connection the client has already reset fails Shutdown, and is closed all
+                    // the same.
                     m_socket.Close();
                     m_socket = null;
                     GC.SuppressFinalize(this);
-                } catch (Exception ex) {
-                    Logger.IgnoreError(ex);
                 }
             }
         }
@@ -139,11 +146,13 @@ namespace WinAgentWebSrv {
 
         public override void EndOfRequest() {
             logCall("EndOfRequest");
+            m_requestEnded.Set();
         }
 
         public override void CloseConnection() {
             logCall("CloseConnection");
             this.Close();
+            m_requestEnded.Set();
         }
 
         public override bool IsClientConnected() {
@@ -413,8 +422,6 @@ namespace WinAgentWebSrv {
             byte[] TextBuffer = m_responce.GetResponseBody();
             sendBuffer(TextBuffer);
 
-            sendBuffer(System.Text.Encoding.UTF8.GetBytes("\r\n"));
-
             if (finalFlush) {
                 this.Close();
             }
@@ -506,9 +513,9 @@ namespace WinAgentWebSrv {
         public override void SendResponseFromFile(string filename, long offset, long length) {
             logCall("SendResponseFromFile", filename);
             // Only a positive length is sent here, so unlike the handle overload a negative length
-            // sends nothing. FileShare.None makes the open fail while the file is open elsewhere.
+            // sends nothing. FileShare.Read lets other requests read the same file at once.
             if (length > 0) {
-                using (FileStream FStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.None)) {
+                using (FileStream FStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                     SendResponseFromFile(FStream, offset, length);
                 }
             }
@@ -528,7 +535,7 @@ namespace WinAgentWebSrv {
                 stream.Position = offset;
                 byte[] buffer = new byte[32768];
                 while (length > 0) {
-                    int count = stream.Read(buffer, 0, buffer.Length);
+                    int count = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, length));
                     if (count <= 0) {
                         break;
                     }
@@ -655,7 +662,7 @@ namespace WinAgentWebSrv {
             } else {
                 m_path = m_url;
             }
-            m_path = HttpUtility.UrlDecode(m_path);
+            m_path = Uri.UnescapeDataString(m_path);
             int iqp = m_path.LastIndexOf('.');
 
             // Path info starts at the first '/' after the last '.', so "/app/page.aspx/extra"

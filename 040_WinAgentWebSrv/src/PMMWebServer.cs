@@ -42,9 +42,6 @@ namespace WinAgentWebSrv
 				}
 				AbstractLogWriter writer = new TraceFileLogWriter("PMMWebServerLog", logFileName);
 				Logger.AddLogWriter(writer);
-				// This event paces the accept loop: it is reset before each accept and set when
-				// that accept's callback finishes.
-				m_event = new ManualResetEvent(false);
 			}
 			catch(Exception ex)
 			{
@@ -134,7 +131,9 @@ namespace WinAgentWebSrv
 			}
 		}
 
-		private ManualResetEvent m_event; 
+		// This event paces the accept loop: it is reset before each accept and set when that
+		// accept's callback finishes.
+		private ManualResetEvent m_event = new ManualResetEvent(false);
 		private Socket m_socket;
 
 		/// <summary>
@@ -218,9 +217,18 @@ namespace WinAgentWebSrv
 				// Reset before BeginAccept so the loop waits for this accept's callback. Only one
 				// accept is pending at a time, so requests are handled one after another.
 				m_event.Reset();
-				m_socket.BeginAccept(
-					new AsyncCallback(processWebRequest), 
-					m_socket);  
+				try
+				{
+					m_socket.BeginAccept(
+						new AsyncCallback(processWebRequest), 
+						m_socket);  
+				}
+				catch(Exception ex) when (m_socket == null)
+				{
+					// StopWebServer ran between the check and the accept.
+					Logger.IgnoreError(ex);
+					break;
+				}
 				m_event.WaitOne();
 			}
 		}

@@ -56,6 +56,8 @@ namespace WinAgentWebSrv
 		private const string SESSION_LIST = "SessionList";
 		private const string SESSION_AGENT = "SessionAgent";
 		private const int MAX_PACKET_SIZE = 1044480;
+		// Guards the session map, which concurrent requests read and change.
+		private static readonly object s_sessionsLock = new object();
 
 		#region getDumpFileName
 		private static string getDumpFileName(string SessionId, string PlatformId)
@@ -138,13 +140,17 @@ namespace WinAgentWebSrv
 			{
 				// The session domain is unloaded first, so its agent is gone before its files and
 				// folder are deleted.
-				Hashtable list = AppDomain.CurrentDomain.GetData(SESSION_LIST) as Hashtable;
-				if (list != null && list.ContainsKey(SessionId))
+				lock (s_sessionsLock)
 				{
-					AppDomain domain = list[SessionId] as AppDomain;
-					if (domain != null)
+					Hashtable list = AppDomain.CurrentDomain.GetData(SESSION_LIST) as Hashtable;
+					if (list != null && list.ContainsKey(SessionId))
 					{
-						AppDomain.Unload(domain);
+						AppDomain domain = list[SessionId] as AppDomain;
+						if (domain != null)
+						{
+							AppDomain.Unload(domain);
+						}
+						list.Remove(SessionId);
 					}
 				}
 			}
@@ -281,28 +287,31 @@ namespace WinAgentWebSrv
 			{
 				// The map from session id to AppDomain is stored as data on the current domain, so
 				// it is shared by every request object in this domain.
-				Hashtable list = AppDomain.CurrentDomain.GetData(SESSION_LIST) as Hashtable;
-				if (list == null)
+				lock (s_sessionsLock)
 				{
-					list = new Hashtable();
-				}
-				if (list.ContainsKey(SessionId))
-				{
-					dom = list[SessionId] as AppDomain;
-				}
-				if (dom == null)
-				{
-					Logger.Debug("Create new domain", SessionId);
-					dom = AppDomain.CreateDomain(SessionId, null, ads);
-					list.Add(SessionId, dom);
-					// SetData is needed when the map was newly created; storing it again when it
-					// already exists is harmless.
-					AppDomain.CurrentDomain.SetData(SESSION_LIST, list);
-					Logger.Debug("Domain created", SessionId);
-				}
-				else
-				{
-					Logger.Debug("Domain exist for sid", SessionId);
+					Hashtable list = AppDomain.CurrentDomain.GetData(SESSION_LIST) as Hashtable;
+					if (list == null)
+					{
+						list = new Hashtable();
+					}
+					if (list.ContainsKey(SessionId))
+					{
+						dom = list[SessionId] as AppDomain;
+					}
+					if (dom == null)
+					{
+						Logger.Debug("Create new domain", SessionId);
+						dom = AppDomain.CreateDomain(SessionId, null, ads);
+						list.Add(SessionId, dom);
+						// SetData is needed when the map was newly created; storing it again when it
+						// already exists is harmless.
+						AppDomain.CurrentDomain.SetData(SESSION_LIST, list);
+						Logger.Debug("Domain created", SessionId);
+					}
+					else
+					{
+						Logger.Debug("Domain exist for sid", SessionId);
+					}
 				}
 				// The agent is cached in the session domain, so later calls for the same session
 				// reuse the same instance.

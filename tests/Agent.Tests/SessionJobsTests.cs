@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -46,6 +48,7 @@ namespace Agent.Tests
 		{
 			string first = open("first");
 			string second = open("second");
+			byte[] sid = File.ReadAllBytes(Path.Combine(m_agent.Folder, "Sessions", first, "sid"));
 			XmlElement list = m_agent.Call("SessionList");
 			Assert.Equal(new[] { "first", "second" }, list.GetElementsByTagName("Description").Cast<XmlNode>().Select(n => n.InnerText).OrderBy(s => s));
 			m_agent.Call("CloseMigrationSession", "SessionId", first);
@@ -53,6 +56,48 @@ namespace Agent.Tests
 			Assert.DoesNotContain(first, ids);
 			Assert.Contains(second, ids);
 			Assert.False(Directory.Exists(Path.Combine(m_agent.Folder, "Sessions", first)));
+			// A closed session whose folder is put back opens again.
+			Directory.CreateDirectory(Path.Combine(m_agent.Folder, "Sessions", first));
+			File.WriteAllBytes(Path.Combine(m_agent.Folder, "Sessions", first, "sid"), sid);
+			Assert.Equal("1.0.0.0", AgentHost.Field(m_agent.Call("GetHostInfo", "SessionId", first), "Version"));
+		}
+
+		/// <summary>
+		/// Sends the parts of a request over one connection, a moment apart, and returns the
+		/// reply's header and body.
+		/// </summary>
+		private string[] raw(params string[] parts)
+		{
+			using (TcpClient c = new TcpClient("127.0.0.1", m_agent.Port))
+			{
+				NetworkStream s = c.GetStream();
+				foreach (string part in parts)
+				{
+					byte[] b = Encoding.UTF8.GetBytes(part);
+					s.Write(b, 0, b.Length);
+					Thread.Sleep(300);
+				}
+				MemoryStream all = new MemoryStream();
+				s.CopyTo(all);
+				string reply = Encoding.UTF8.GetString(all.ToArray());
+				int end = reply.IndexOf("\r\n\r\n");
+				return new[] { reply.Substring(0, end), reply.Substring(end + 4) };
+			}
+		}
+
+		[Fact]
+		public void RequestsGetTheirBodyWhenItComesLateAndRepliesEndWithTheirLength()
+		{
+			string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
+				+ "<OpenMigrationSession xmlns=\"http://tempuri.org/\"><Description>late</Description></OpenMigrationSession></soap:Body></soap:Envelope>";
+			string[] reply = raw("POST /MigrationAgent/AgentWebService.asmx HTTP/1.0\r\nContent-Type: text/xml; charset=utf-8\r\n"
+				+ "SOAPAction: \"http://tempuri.org/OpenMigrationSession\"\r\nContent-Length: " + envelope.Length + "\r\n\r\n",
+				envelope.Substring(0, 100), envelope.Substring(100));
+			Assert.Contains("<SessionId>", reply[1]);
+			Assert.Contains("Content-Length:" + Encoding.UTF8.GetByteCount(reply[1]) + "\r\n", reply[0]);
+			// A '+' in a file's name is a plus, not a space.
+			File.WriteAllText(Path.Combine(m_agent.Folder, "a+b.txt"), "plus");
+			Assert.Equal("plus", raw("GET /MigrationAgent/a+b.txt HTTP/1.0\r\n\r\n")[1]);
 		}
 
 		[Fact]

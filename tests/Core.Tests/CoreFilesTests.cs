@@ -126,6 +126,10 @@ namespace Core.Tests
 			HostingServiceBackup backup = new HostingServiceBackup(m_dir);
 			backup.DomainName = "core-tests-" + Guid.NewGuid().ToString("N") + ".example";
 			backup.AddFile(Path.Combine(m_dir, "none.conf"), "none.conf");
+			// A missing folder is not registered, however often it is added.
+			backup.AddDirectory(Path.Combine(m_dir, "none"), "none");
+			backup.AddDirectory(Path.Combine(m_dir, "none"), "none");
+			Assert.Null(backup.GetDirectoryMapping(Path.Combine(m_dir, "none")));
 			backup.Backup();
 			HostingServiceBackup nothing = new HostingServiceBackup(m_dir);
 			nothing.DomainName = "core-tests-" + Guid.NewGuid().ToString("N") + ".example";

@@ -24,13 +24,11 @@ namespace PsaFactoryCommon
 			m_db = null;
 		}
 
-		/// <summary>
-		/// A database built here has no query or exec event handlers attached, so OnQuery and
-		/// OnSqlExec subscribers are never called for it.
-		/// </summary>
 		public PSADatabase(string mysqlHost, string mysqlLogin, string mysqlPassword, int mysqlPort)
 		{
 			m_db = new psaobsolete.PSAMySQLDatabase(mysqlHost, mysqlLogin, mysqlPassword, mysqlPort);
+			m_db.OnSQLExecEvent += new psaobsolete.PSAMySQLDatabase.__Delegate_OnSQLExecEvent( onSQLExecEvent );
+			m_db.OnSQLQueryEvent += new psaobsolete.PSAMySQLDatabase.__Delegate_OnSQLQueryEvent( onSQLQueryEvent );
 		}
 	
 		protected psaobsolete.PSAMySQLDatabase db 
