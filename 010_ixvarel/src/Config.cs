@@ -31,11 +31,10 @@ namespace ixvarel
             }
             set
             {
-                // This checks the previously stored directory, not the incoming value, so a
-                // nonexistent path can still be assigned.
-                if (!string.IsNullOrEmpty(m_workDirectory) && !Directory.Exists(m_workDirectory))
+                // A nonexistent path is refused; null or empty goes back to the default.
+                if (!string.IsNullOrEmpty(value) && !Directory.Exists(value))
                 {
-                    throw new DirectoryNotFoundException(String.Format("Work directory '{0}' does not exists!", m_workDirectory));
+                    throw new DirectoryNotFoundException(String.Format("Work directory '{0}' does not exists!", value));
                 }
                 m_workDirectory = value;
             }

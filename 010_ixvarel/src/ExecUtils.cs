@@ -4,6 +4,7 @@ using System.Text;
 using System.IO;
 using System.Net.Sockets;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace ixvarel
 {
@@ -174,6 +175,7 @@ namespace ixvarel
         public static ExecResult execExtUtil(string utilName, string Arguments, string inputString, Hashtable envs, bool utf8Utility, string workingDirectory)
         {
             using (new ProfLogger.Action(ProfLogger.ActionType.ExecUtil, utilName, utilName + " " + (Arguments ?? "")))
+            using (Process process = new Process())
             {
                 string comspec = Environment.GetEnvironmentVariable("COMSPEC");
                 if (comspec == null || comspec.Length == 0)
@@ -193,7 +195,6 @@ namespace ixvarel
                     workUtil = "/c \"\"" + utilName + "\" " + escapeCmdLine(Arguments) + "\"";
                 }
 
-                Process process = new Process();
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
@@ -249,16 +250,16 @@ namespace ixvarel
                 if (utf8Utility)
                 {
                     // UTF-8 tools are read as raw bytes and decoded here, bypassing the reader's
-                    // default encoding.
+                    // default encoding. Stderr is read beside stdout, so neither pipe fills up.
+                    Task<string> error = Task.Run(() => GetReaderString(process.StandardError));
                     strOutput = GetReaderString(process.StandardOutput);
-                    // Stdout is read to the end before stderr. A child that fills the stderr pipe
-                    // first could stall both processes.
-                    strError = GetReaderString(process.StandardError);
+                    strError = error.Result;
                 }
                 else
                 {
+                    Task<string> error = process.StandardError.ReadToEndAsync();
                     strOutput = process.StandardOutput.ReadToEnd();
-                    strError = process.StandardError.ReadToEnd();
+                    strError = error.Result;
                 }
 
                 result.OutputString = strOutput;
@@ -276,8 +277,8 @@ namespace ixvarel
                 }
                 result.OutputString += strError;
 
-                // ExitCode is read without calling WaitForExit. This relies on the streams having
-                // reached end of file when the process ended.
+                // The streams can end before the process does.
+                process.WaitForExit();
                 result.ExitCode = process.ExitCode;
 
                 return result;

@@ -310,5 +310,44 @@ namespace Core.Tests
 			Assert.False(unzip.locateFile("missing.txt", true));
 			unzip.close();
 		}
+
+		[Fact]
+		public void Config_ChecksTheWorkDirectoryThatIsAssigned()
+		{
+			try
+			{
+				Assert.Throws<DirectoryNotFoundException>(() => ixvarel.Config.WorkDirectory = Path.Combine(m_dir, "none"));
+				ixvarel.Config.WorkDirectory = m_dir;
+				Assert.Equal(m_dir, ixvarel.Config.WorkDirectory);
+			}
+			finally
+			{
+				ixvarel.Config.WorkDirectory = null;
+			}
+		}
+
+		[Fact]
+		public void ExecUtils_ReadsOutputAndMuchErrorOutputOfAUtility()
+		{
+			// A stand-in for cmd.exe: "/c" and a command line, which sh runs.
+			string cmd = file("cmd", "#!/bin/sh\nexec /bin/sh -c \"$2\"\n");
+			run("chmod", "+x \"" + cmd + "\"");
+			string comspec = Environment.GetEnvironmentVariable("COMSPEC");
+			Environment.SetEnvironmentVariable("COMSPEC", cmd);
+			try
+			{
+				foreach (bool utf8 in new[] { false, true })
+				{
+					var exec = System.Threading.Tasks.Task.Run(() => ixvarel.ExecUtils.execExtUtil("", "head -c 100000 /dev/zero | tr '\\0' e >&2; echo out; exit 3", utf8));
+					Assert.True(exec.Wait(30000));
+					Assert.Equal(3, exec.Result.ExitCode);
+					Assert.Equal("out\n" + Environment.NewLine + "-----" + Environment.NewLine + new string('e', 100000), exec.Result.OutputString);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("COMSPEC", comspec);
+			}
+		}
 	}
 }
