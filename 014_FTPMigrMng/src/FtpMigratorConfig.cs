@@ -417,8 +417,7 @@ namespace FTPMigrMng
 		
 		/// <summary>
 		/// Collects the inner XML of every accounts element in DomainInfo and rewraps it in a
-		/// single accounts element tagged with the client. ClientAccount is inserted without XML
-		/// escaping.
+		/// single accounts element tagged with the client.
 		/// </summary>
 		public static string AddClientToDomainsInfo(string DomainInfo, string ClientAccount)
 		{
@@ -440,16 +439,21 @@ namespace FTPMigrMng
 				// No resolver, so external entities and DTDs in the input are never fetched.
 				xr.XmlResolver = null;
 
-				while(xr.Read())
+				// ReadInnerXml moves past the element's end, so the next node is not read again.
+				while(!xr.EOF)
 				{
 					if ( (xr.NodeType == XmlNodeType.Element) && (xr.Name == FtpDomains.Node_Accounts) )
 					{
 						DomainInfo+=xr.ReadInnerXml();
 					}
+					else
+					{
+						xr.Read();
+					}
 				}
 			}
 
-			return string.Format(@"<{0} client=""{1}"">{2}</{0}>", FtpDomains.Node_Accounts, ClientAccount, DomainInfo);
+			return string.Format(@"<{0} client=""{1}"">{2}</{0}>", FtpDomains.Node_Accounts, System.Security.SecurityElement.Escape(ClientAccount), DomainInfo);
 		}
 
 		public static void SetFtpDomainMap(string FtpMap, DumpDescription desc)

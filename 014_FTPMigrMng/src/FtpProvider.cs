@@ -661,8 +661,9 @@ namespace FTPMigrMng
 											    // Case-insensitive prefix match: if "C:\ftp" was
 											    // copied to "bob.v1", then "C:\ftp\pub" maps to
 											    // "bob.v1\pub", provided that folder exists in the
-											    // backup.
+											    // backup; "C:\ftp2" is not inside "C:\ftp".
 											    if ( dataPath.Length > key.Length &&
+												    ("\\/".IndexOf(dataPath[key.Length]) >= 0 || "\\/".IndexOf(key[key.Length - 1]) >= 0) &&
 												    string.Compare(key, 0, dataPath, 0, key.Length, true)==0 )
 											    {
 												    destFolder = Path.Combine( dirsMap[key] , dataPath.Substring(key.Length).TrimStart('\\', '/') );

@@ -241,7 +241,7 @@ namespace FTPMigrMng
 		public FtpDomain Add(string Name)
 		{
 			FtpDomain domain = new FtpDomain(Name);
-			Add(domain);
+			domain = Add(domain);
 			return domain;
 		}
 		/// <summary>

@@ -139,5 +139,18 @@ namespace Ftp.Tests
 			Assert.Equal("2", doc.SelectSingleNode("//FtpUser[@Name='shop']/@MaxConnections").Value);
 			Assert.Empty(Directory.GetFileSystemEntries(dumped("")));
 		}
+
+		[Fact]
+		public void DomainsOfSeveralListsAreTaggedAndAddedOnce()
+		{
+			Assert.Equal("<Accounts client=\"c1\"><domain name=\"a.org\" count=\"1\" /><domain name=\"b.org\" count=\"2\" /></Accounts>",
+				FtpMigrMng.AddClientToDomainsInfo("<Lists><Accounts><domain name=\"a.org\" count=\"1\" /></Accounts><Accounts><domain name=\"b.org\" count=\"2\" /></Accounts></Lists>", "c1"));
+
+			FtpDomains domains = new FtpDomains();
+			domains.Add("example.com");
+			domains.Add("Example.com").FtpUsers.Add("webmaster", null);
+			Assert.Equal(1, domains.Count);
+			Assert.Equal(1, domains["example.com"].FtpUsers.Count);
+		}
 	}
 }
