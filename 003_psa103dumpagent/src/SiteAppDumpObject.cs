@@ -36,7 +36,7 @@ namespace psa103dumpagent
         }
 
         /// <summary>
-        /// Keyed by application registry id, so only one database per application can be recorded.
+        /// Keyed by application registry id and database id, one entry per database of an application.
         /// </summary>
         private Dictionary<string, SiteApplicationDatabaseInfo> m_databasesInfo = new Dictionary<string, SiteApplicationDatabaseInfo>();
 
@@ -123,9 +123,7 @@ WHERE data_bases.dom_id = ?
 					prefix = i.GetAttribute("prefix", ns)
 				};
                 
-				// Keyed by the application's id, not dbId, so a second database element throws a
-				// duplicate-key error.
-				m_databasesInfo.Add(siteApp.apsRegistryId.Value, info);
+				m_databasesInfo.Add(siteApp.apsRegistryId.Value + "/" + dbId, info);
             }
 
             addApplicationContext(sappInstalledNavigator, siteApp);
@@ -156,9 +154,9 @@ WHERE data_bases.dom_id = ?
         {
             DumpEnv.addDebug("Fill db " + dbId);
             Database db = base.dumpApplicationDatabase(contentOwner, ownerGuid, dbId, siteApp);
-			// Throws KeyNotFound unless parseApplicationInstanceInfo saw a database element for
-			// this application.
-			SiteApplicationDatabaseInfo dbInfo = m_databasesInfo[siteApp.apsRegistryId.Value];
+			// Throws KeyNotFound unless parseApplicationInstanceInfo saw a database element of
+			// this id for this application.
+			SiteApplicationDatabaseInfo dbInfo = m_databasesInfo[siteApp.apsRegistryId.Value + "/" + dbId];
 			db.apsRegistryId = new ApsRegistryId(dbInfo.apsRegistryId);
 
 			// Empty or missing attributes leave the base values in place.

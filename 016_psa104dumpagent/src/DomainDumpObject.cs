@@ -102,9 +102,9 @@ namespace psa104dumpagent
         {
             List<User> users = new List<User>();
 
-            // A user matches by subscription or by a mailbox in this domain; the LEFT JOIN can
-            // return a login once per matching mailbox.
-            using (PSASQLRecordSet rs = DumpEnv.db.query("SELECT login FROM smb_users LEFT JOIN mail ON smb_users.id = mail.userId " +
+            // A user matches by subscription or by a mailbox in this domain; DISTINCT gives each
+            // login once, however many mailboxes match.
+            using (PSASQLRecordSet rs = DumpEnv.db.query("SELECT DISTINCT login FROM smb_users LEFT JOIN mail ON smb_users.id = mail.userId " +
                     "WHERE smb_users.subscriptionDomainId = ? OR mail.dom_id = ?", Domain.id, Domain.id))
             {
                 while (rs.next())
