@@ -414,12 +414,11 @@ namespace DNSMigrMng
 		}
 
 		/// <summary>
-		/// The supplied zone names are not passed on; null restores every zone in the dump to the
-		/// default restore provider.
+		/// Restores the named zones (null: every zone in the dump) to the default restore provider.
 		/// </summary>
 		public void RestoreDnsZonesFromDump(DumpDescription dumpDesc, string[] zonesName, StringDictionary ipMapping)
 		{
-			RestoreDnsZonesFromDump( dumpDesc, DnsMigratorConfig.DefaultRestoreProvider , (string[])null, ipMapping );
+			RestoreDnsZonesFromDump( dumpDesc, DnsMigratorConfig.DefaultRestoreProvider , zonesName, ipMapping );
 		}
 
 		/// <summary>
@@ -641,7 +640,10 @@ namespace DNSMigrMng
 				if( DumpReader.NodeType == XmlNodeType.Element && DumpReader.Name == ZONE_ELEMENT )
 				{
 					DnsZone zn = new DnsZone(DumpReader.GetAttribute(NAME_ATTR));
-					while( DumpReader.Read() )
+					// A zone without records is an empty element, with no end tag to wait for; the
+					// reader moves past it below, so the next call does not return it again.
+					bool empty = DumpReader.IsEmptyElement;
+					while( !empty && DumpReader.Read() )
 					{
 						if( DumpReader.NodeType == XmlNodeType.Element && DumpReader.Name == RECORD_ELEMENT )
 						{
@@ -664,6 +666,8 @@ namespace DNSMigrMng
 							break;
 						}
 					}
+					if( empty )
+						DumpReader.Read();
 
 					return zn;
 					

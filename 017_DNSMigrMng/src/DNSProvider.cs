@@ -633,30 +633,34 @@ namespace DNSMigrMng
 		#region Executing functions
 		protected void executeFile( string exeFileName, string arguments )
 		{   			
-			Process proc = new Process();
-
-			proc.StartInfo.FileName = exeFileName;
-			proc.StartInfo.Arguments = arguments;
-			proc.StartInfo.UseShellExecute = false;
-			proc.StartInfo.CreateNoWindow = true;
-			proc.StartInfo.RedirectStandardOutput = true;
-			proc.StartInfo.RedirectStandardError = true;
-		   	
-			DnsLogger.Debug( string.Format( "Execute '{0}' with arguments '{1}'", exeFileName, arguments ));
-
-			// Blocks until the process exits. Output is read only after exit and only on failure.
-			if ( proc.Start() )
+			using ( Process proc = new Process() )
 			{
-				proc.WaitForExit();
+				proc.StartInfo.FileName = exeFileName;
+				proc.StartInfo.Arguments = arguments;
+				proc.StartInfo.UseShellExecute = false;
+				proc.StartInfo.CreateNoWindow = true;
+				proc.StartInfo.RedirectStandardOutput = true;
+				proc.StartInfo.RedirectStandardError = true;
+			   	
+				DnsLogger.Debug( string.Format( "Execute '{0}' with arguments '{1}'", exeFileName, arguments ));
 
-				if ( proc.ExitCode != 0 )
+				// Blocks until the process exits. Both outputs are read while it runs, so a full
+				// pipe cannot stall it, and are reported only on failure.
+				if ( proc.Start() )
 				{
-					throw new Exception( String.Format( "Execute '{0} {1}' failed with code {2} [{3}].", exeFileName, arguments, proc.ExitCode, proc.StandardOutput.ReadToEnd() + proc.StandardError.ReadToEnd() ) );
+					System.Threading.Tasks.Task<string> error = proc.StandardError.ReadToEndAsync();
+					string output = proc.StandardOutput.ReadToEnd();
+					proc.WaitForExit();
+
+					if ( proc.ExitCode != 0 )
+					{
+						throw new Exception( String.Format( "Execute '{0} {1}' failed with code {2} [{3}].", exeFileName, arguments, proc.ExitCode, output + error.Result ) );
+					}
 				}
-			}
-			else
-			{
-				throw new Exception( String.Format( "Unable to start '{0}'.", exeFileName ) );
+				else
+				{
+					throw new Exception( String.Format( "Unable to start '{0}'.", exeFileName ) );
+				}
 			}
 		}
 		#endregion

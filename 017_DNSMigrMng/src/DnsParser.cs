@@ -73,9 +73,9 @@ namespace DNSMigrMng
 			StringBuilder sb = new StringBuilder();
 			nOpenBrace = 1;
 			Data = String.Empty;
-			// The depth check comes after NextWord, so the token after the final closing brace is
-			// also read and lost.
-			while ((Data = NextWord()) != null && nOpenBrace != 0)
+			// The depth check comes before NextWord, so the token after the final closing brace is
+			// left for the next read.
+			while (nOpenBrace != 0 && (Data = NextWord()) != null)
 			{
 				if (Data == "{")
 					++nOpenBrace;

@@ -112,7 +112,7 @@ namespace DNSMigrMng
 						if (Value.Trim().ToLower().StartsWith("0x"))
 						{
 							TypeCode code = Type.GetTypeCode(field.FieldType);
-							if ((code > TypeCode.Byte) && (code < TypeCode.Int64))
+							if ((code >= TypeCode.Byte) && (code <= TypeCode.Int64))
 							{
 								Value = long.Parse(Value.Trim().Substring(2), NumberStyles.HexNumber).ToString();
 							}

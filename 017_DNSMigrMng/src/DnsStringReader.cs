@@ -296,7 +296,8 @@ namespace DNSMigrMng
 				str2 = killComments(str2);
 				if (str2 != string.Empty)
 				{
-					text = text + str2;
+					// A space keeps joined lines apart: a continuation line need not be indented.
+					text = text == null ? str2 : text + " " + str2;
 					for (int i = 0; i < str2.Length; i++)
 					{
 						if (str2[i] == '(')

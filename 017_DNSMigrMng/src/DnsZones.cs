@@ -254,13 +254,12 @@ namespace DNSMigrMng
 		public int GetIprangeFromReverseZoneName()
 		{
 			// Each label counts as 8 bits. Example: "2.168.192" has three labels, giving 24. For
-			// ip6.arpa zones, whose labels are single nibbles, the same 8 per label is still
-			// counted.
+			// ip6.arpa zones, whose labels are single nibbles, each label counts as 4 bits.
 			int masklen = 0;
 			string result = GetReverseZoneName();
 			string[] parts = result.Split( '.' );
 			for (int i = 0; i < parts.Length; i++)
-				masklen += 8;
+				masklen += Name.EndsWith( ".ip6.arpa" ) ? 4 : 8;
 			return masklen;
 		}
 
@@ -417,9 +416,8 @@ namespace DNSMigrMng
 								return record;
 							case DnsRecordType.A:
 								ARecord ar = (ARecord)record;
-								// This throws if this record's address is null; the exception is
-								// caught below and null is returned.
-								eq = ar.IPAddress.Equals( ((ARecord)sourceRecord).IPAddress );
+								// A record without an address matches only another without one.
+								eq = Object.Equals( ar.IPAddress, ((ARecord)sourceRecord).IPAddress );
 								break;
 							case DnsRecordType.CNAME:
 								// For CNAME the data is not compared; only the owner names below
