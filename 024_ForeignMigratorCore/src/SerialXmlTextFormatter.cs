@@ -297,13 +297,14 @@ namespace ForeignMigratorCore
             this.ReadFromAttributes(obj, attrs);
 
             // An element carrying fieldName is assigned into that public field of the object on
-            // top of the stack.
+            // top of the stack; a field the type no longer has is skipped.
             if (objects.Count > 0 && attrs.ContainsKey(fieldNameConst))
             {
                 // initialize the emdedded member
                 ObjectDescription od = (ObjectDescription)objects[objects.Count - 1];
                 FieldInfo fi = od.obj.GetType().GetField(attrs[fieldNameConst]);
-                fi.SetValue(od.obj, obj);
+                if (fi != null)
+                    fi.SetValue(od.obj, obj);
             }
 
             bool stop = false;

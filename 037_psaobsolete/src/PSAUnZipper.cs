@@ -128,7 +128,9 @@ namespace psaobsolete
         public void close()
         {
             m_fileName = null;
+            m_num = 0;
             m_currentEntryIndex = -1;
+            m_entry = null;
             closeFile();
         }
 

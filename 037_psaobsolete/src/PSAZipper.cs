@@ -287,13 +287,19 @@ namespace psaobsolete
             {
                 if (m_file != null)
                 {
-                    // Finish() writes the central directory. Without it the reader's scanEntries
-                    // would find no entries.
-                    m_file.Finish();
-
-                    m_file.Close();
-
-                    m_file = null;
+                    try
+                    {
+                        // Finish() writes the central directory. Without it the reader's scanEntries
+                        // would find no entries.
+                        m_file.Finish();
+                    }
+                    finally
+                    {
+                        // The archive is released even when finishing it failed.
+                        ZipOutputStream file = m_file;
+                        m_file = null;
+                        file.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -371,9 +377,9 @@ namespace psaobsolete
                 }
                 // The entry is started only after the source opened successfully, so a failure to
                 // open leaves no empty entry behind.
-                m_file.PutNextEntry(entry);
                 using (file)
                 {
+                    m_file.PutNextEntry(entry);
                     int count;
                     while ((count = file.Read(buffer, 0, buffer.Length)) > 0)
                     {

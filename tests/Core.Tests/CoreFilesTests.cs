@@ -245,6 +245,14 @@ namespace Core.Tests
 		}
 
 		[Fact]
+		public void SerialXmlTextFormatter_SkipsAnEmbeddedFieldTheTypeLacks()
+		{
+			ArrayList objects = read("<dump><Mailbox name=\"info\"><Autoresponder fieldName=\"oldReply\" text=\"away\"/></Mailbox><Mailbox name=\"sales\"/></dump>");
+			Assert.Equal(3, objects.Count);
+			Assert.Equal("sales", ((Mailbox)objects[2]).name);
+		}
+
+		[Fact]
 		public void MigratorLogWriter_PassesTheBackupLogToTheMigrationLog()
 		{
 			MigratorLogWriter writer = new MigratorLogWriter("backup");
@@ -308,6 +316,31 @@ namespace Core.Tests
 			unzip.openCurrentFile();
 			Assert.Equal(100000, unzip.read(buffer));
 			Assert.False(unzip.locateFile("missing.txt", true));
+			unzip.close();
+		}
+
+		private string zip(string name, string entry)
+		{
+			using (PSAZipper zip = new PSAZipper(Path.Combine(m_dir, name)))
+				zip.addStringToZip(entry, entry);
+			return Path.Combine(m_dir, name);
+		}
+
+		[Fact]
+		public void PSAUnZipper_OpenedAgainReadsOnlyTheNewArchiveWithItsVolumes()
+		{
+			string a = zip("a.zip", "a.txt"), b = zip("b.zip", "b.txt");
+			zip("a.zip.1", "a1.txt");
+			zip("b.zip.1", "b1.txt");
+			PSAUnZipper unzip = new PSAUnZipper();
+			unzip.open(a);
+			Assert.True(unzip.locateFile("a1.txt", true));
+			unzip.open(b);
+			Assert.True(unzip.toNextFile());
+			Assert.True(unzip.toNextFile());
+			Assert.Equal("b1.txt", unzip.currentFileName);
+			unzip.open(a);
+			Assert.False(unzip.locateFile("b1.txt", true));
 			unzip.close();
 		}
 	}
