@@ -273,14 +273,15 @@ namespace DbMigrMng
 					DbLogger.RegisterError(new MigratorException(Translator.Format("ERR_DB_BACKUP", DatabaseName, this.DisplayName), e));
 					DbLogger.Admin( Translator.Format("ERR_DB_BACKUP", DatabaseName, this.DisplayName), e.Message);
 					// The dumper is always closed with the failure flag on an inner error. Errors
-					// before BeginBackupDatabase completes only reach the outer catch, which just
-					// logs.
+					// before BeginBackupDatabase completes only reach the outer catch, which logs
+					// and registers them.
 					Dumper.EndBackupDatabase(true);
 				}
 			}
 			catch(Exception e)
 			{
 				DbLogger.Error("DbProvider::BackupDatabase", e.Message);
+				DbLogger.RegisterError(new MigratorException(Translator.Format("ERR_DB_BACKUP", Database, this.DisplayName), e));
 			}
 			finally
 			{
