@@ -190,6 +190,20 @@ namespace DbMigrMng
                         // rewritten so earlier entries are kept.
                         m_dbnode.ParentNode.RemoveChild(m_dbnode);	// Cancel
                     }
+                    else
+                    {
+                        // A database backed up again replaces its earlier entry, which restore
+                        // would otherwise find first.
+                        XmlNodeList list = m_xml.SelectNodes(String.Format("{0}/{1}[@{2}]", XmlElement_Databases, XmlElement_Database, XmlAtribute_Name));
+                        for (int i = 0; i < list.Count; i++)
+                        {
+                            if ((list[i] != m_dbnode) && (list[i].Attributes[XmlAtribute_Name].Value == DatabaseName)
+                                && (list[i].Attributes[XmlAtribute_Type].Value == m_dbnode.Attributes[XmlAtribute_Type].Value))
+                            {
+                                list[i].ParentNode.RemoveChild(list[i]);
+                            }
+                        }
+                    }
 
                     // StreamWriter truncates and overwrites the whole manifest.
                     using (StreamWriter dumperFile = new StreamWriter(getMainDumpFile()))
@@ -466,8 +480,16 @@ namespace DbMigrMng
             // start archiving process
 
             string dstFilePath = Path.Combine(GetDatabaseDumpDir(), Path.GetFileName(filePath));
-            // The archive replaces the file's extension, so two files with the same base name but
-            // different extensions overwrite one archive.
+            // The archive replaces the file's extension; a file whose base name an earlier file of
+            // this database took keeps its extension, so no archive is overwritten.
+            XmlNodeList list = m_dbnode.SelectNodes("Files/File");
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (String.Compare(list[i].Attributes[XmlAtribute_Name].Value, Path.GetFileName(Path.ChangeExtension(dstFilePath, ".tgz")), true) == 0)
+                {
+                    dstFilePath += ".tgz";
+                }
+            }
             dstFilePath = Path.ChangeExtension(dstFilePath, ".tgz");
 
             DbLogger.Debug(String.Format("Archive file '{0}' to '{1}'", filePath, dstFilePath));
