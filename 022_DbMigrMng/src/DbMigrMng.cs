@@ -105,6 +105,7 @@ namespace DbMigrMng
             catch (System.Exception ex)
             {
                 DbLogger.HandleException(ex, false, true);
+                throw;
             }
         }
 
@@ -327,7 +328,7 @@ namespace DbMigrMng
                     backupFolder = System.IO.Path.Combine(dumpDesc.m_RemoteNativeDumpDirectory, "Backup" + index.ToString());
                     index++;
                 } while (System.IO.Directory.Exists(backupFolder));
-                dumpDesc.m_RemoteNativeDumpDirectory = System.IO.Path.Combine(dumpDesc.m_RemoteNativeDumpDirectory, backupFolder);
+                dumpDesc.m_RemoteNativeDumpDirectory = backupFolder;
                 ixvarel.FileUtils.CreateDirectory(dumpDesc.m_RemoteNativeDumpDirectory);
                 BackupDatabases(dumpDesc, Databases);
                 // dbmap.xml is written beside the dumps in the same numbered folder. It uses the

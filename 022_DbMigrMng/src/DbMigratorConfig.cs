@@ -282,7 +282,7 @@ namespace DbMigrMng
 				if (m_backupDir == null)
 				{
 					// cretaer udir
-					string udir = Path.Combine(ExistingDbBackupDir, DateTime.Now.ToString( "yyyy-MM-dd.hh.mm"));
+					string udir = Path.Combine(ExistingDbBackupDir, DateTime.Now.ToString( "yyyy-MM-dd.HH.mm"));
 
 					// check for unique ness
 					string curdir = udir;
