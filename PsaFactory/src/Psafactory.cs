@@ -141,7 +141,7 @@ namespace PsaFactory
 			throw new ApplicationException("Could not find psa factory");
 		}
 
-		public abstract string DecryptPassword(string compName);
-		public abstract string EncryptPassword(string compName);
+		public abstract string DecryptPassword(string password);
+		public abstract string EncryptPassword(string password);
 	}
 }
