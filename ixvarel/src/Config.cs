@@ -135,21 +135,21 @@ namespace ixvarel
                     return null;
                 }
 
-                const BindingFlags dfNonPublicInstance2 = BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
-                object psaUtils = t.InvokeMember("getPSAVersion",
-                                                             dfNonPublicInstance2,
+                const BindingFlags publicStaticInvoke = BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
+                object result = t.InvokeMember("getPSAVersion",
+                                                             publicStaticInvoke,
                                                              null,
                                                              null,
                                                              null);
 
                 // The result is compared by full type name before the cast, so an unexpected
                 // return type reports "not detected" instead of throwing.
-                if (psaUtils == null || psaUtils.GetType().FullName != "System.Version")
+                if (result == null || result.GetType().FullName != "System.Version")
                 {
                     Logger.Logger.Info(">>>Zalnotor not detected<<<");
                     return null;
                 }
-                m_psaVersion = (Version)psaUtils;
+                m_psaVersion = (Version)result;
 
                 Logger.Logger.Debug(String.Format(">>>Detected Zalnotor version ({0})<<<", m_psaVersion));
 
