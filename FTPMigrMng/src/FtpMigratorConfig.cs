@@ -19,8 +19,6 @@ namespace FTPMigrMng
 
 		Skip,
 
-		// Options of a second version of this enum that this one lacked; the names above keep
-		// their values.
 		Migrate,
 
 		CreateFTPUser
@@ -46,7 +44,6 @@ namespace FTPMigrMng
 		/// </summary>
 		Skip,
 
-		// Options of a second version of this enum that this one lacked.
 		Overwrite,
 
 		NewFileName,
@@ -544,7 +541,7 @@ namespace FTPMigrMng
 					{
 						FtpProvider p = FtpProvider.GetProvider(i, true);
 
-						if (((p != null) && (p.CanGetDomainList)))
+						if ((p != null) && (p.CanGetDomainList))
 						{
 							p.GetDomainsList(m_domains);
 						}
