@@ -32,7 +32,7 @@ namespace psa104dumpagent
         /// </summary>
         protected override void doDomainDump()
         {
-            m_subscriptionProperties = new SubscriptionProperties((Psa9DumpAgent)DumpAgent).ByObjectId(Domain.id, "domain");
+            m_subscriptionProperties = new SubscriptionProperties(DumpAgent).ByObjectId(Domain.id, "domain");
 
             base.doDomainDump();
         }
@@ -75,7 +75,7 @@ namespace psa104dumpagent
 
             // Only a subscription (no webspace) carries its own PHP settings taken from
             // subscription properties.
-            if ((m_webspace == null))
+            if (m_webspace == null)
             {
                 if (m_subscriptionProperties.ContainsKey(PhpSettingsDumper.PHP_SETTING_ID))
                 {
