@@ -13,7 +13,7 @@ namespace ForeignMigratorCore
 		/// {0} is the source panel name passed to the constructor, giving one history key per
 		/// source panel.
 		/// </summary>
-		protected const string m_valneRexPSA = @"SOFTWARE\Parallels\Plesk 7.5 Migrator From {0}\Migration History";
+		protected const string m_historyKeyFormat = @"SOFTWARE\Parallels\Plesk 7.5 Migrator From {0}\Migration History";
 
 		private const string m_stepNum = "StepNumber";
 
@@ -24,7 +24,7 @@ namespace ForeignMigratorCore
 		{
 			// Creating the key when missing lets a first run start at step 0 instead of failing on
 			// a null key.
-			m_setupHistoryKey = String.Format(m_valneRexPSA, migrateFrom);
+			m_setupHistoryKey = String.Format(m_historyKeyFormat, migrateFrom);
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(m_setupHistoryKey);
 			if ( key == null ) {
 				key = Registry.LocalMachine.CreateSubKey(m_setupHistoryKey);
@@ -63,8 +63,8 @@ namespace ForeignMigratorCore
 
 		public void ClearRegister()
 		{
-			// Throws if the key has no subkeys? No: DeleteSubKey fails only if child keys exist or
-			// the key is missing; the in-memory step count is not reset.
+			// DeleteSubKey fails if child keys exist or the key is missing; the in-memory step count
+			// is not reset.
 			Registry.LocalMachine.DeleteSubKey(m_setupHistoryKey);
 		}
 
