@@ -45,11 +45,10 @@ namespace DbMigrMng
 
 		static Translator()
 		{
-			string moduleName = _moduleName;
 			// Reading this config property runs the DbMigratorConfig static constructor first,
 			// which may log before translation is available.
 			string localeDirectory = DbMigratorConfig.DbMigratorLocaleDirectory;
-			m_translator = new ForeignMigratorCore.NewTranslator(localeDirectory, moduleName);		
+			m_translator = new ForeignMigratorCore.NewTranslator(localeDirectory, _moduleName);		
 		}
 
 		/// <summary>
