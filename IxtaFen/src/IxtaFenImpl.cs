@@ -109,7 +109,7 @@ namespace IxtaFen
 
             m_migrParams = param;
             initQuickInfoEngine();
-            // The status becomes AS_Inited only after the quick-info engine exists.
+            // The status becomes Idle only after the quick-info engine exists.
             m_status = AgentStatus.Idle;
 
             return true;
@@ -123,15 +123,14 @@ namespace IxtaFen
         public string GetQuickInfoXml()
         {
             Logger.Debug("IxtaFenImpl::GetQuickInfoXml");
-            // The field is cast to the core quick-info type, whose XML methods are the ones called
-            // here; Initialize must have run first.
-            return ((PleskBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetQuickInfoXml();
+            // Initialize must have run first.
+            return m_agentQuickInfo.GetQuickInfoXml();
         }
 
         public string GetIPAddressesXml(string selectedAccounts)
         {
             Logger.Debug("IxtaFenImpl::GetIPAddressesXml");
-            return ((PleskBackupMigratorCore.AgentQuickInfo)m_agentQuickInfo).GetIPAddressesXml(selectedAccounts);
+            return m_agentQuickInfo.GetIPAddressesXml(selectedAccounts);
         }
     }
 }
