@@ -38,7 +38,7 @@ namespace Plesk83Agent
 			MisaTec.PsaUtils.InitBackup();
 		}
 
-		#region IMigratorAgent
+		#region IAgent
 
 		public DumpDescription InitializeDump(DumpDescription dumpDesc)
 		{
@@ -130,6 +130,6 @@ namespace Plesk83Agent
 			return m_agentQuickInfo.GetIPAddressesXml(selectedAccounts);
 		}
 
-		#endregion IMigratorAgent
+		#endregion IAgent
 	}
 }
