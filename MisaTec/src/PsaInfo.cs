@@ -114,18 +114,18 @@ namespace MisaTec
         {
             if (null != clients && clients.Length > 0)
             {
-                foreach (string reseller in clients)
+                foreach (string client in clients)
                 {
                     xmlWriter.WriteStartElement("client");
 
-                    xmlWriter.WriteElementString("name", reseller);
+                    xmlWriter.WriteElementString("name", client);
 
-                    string[] domains = this.m_dumpEnv.PsaStructure.GetDomains(reseller);
+                    string[] domains = this.m_dumpEnv.PsaStructure.GetDomains(client);
                     // Unlike the top-level lists, this assumes GetDomains returns non-null.
                     if (domains.Length > 0)
                     {
                         xmlWriter.WriteStartElement("domains");
-                        writeDomains(xmlWriter, reseller, domains);
+                        writeDomains(xmlWriter, client, domains);
                         xmlWriter.WriteEndElement();
                     }
 
