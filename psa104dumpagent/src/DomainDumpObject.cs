@@ -32,7 +32,7 @@ namespace psa104dumpagent
         /// </summary>
         protected override void doDomainDump()
         {
-            m_subscriptionProperties = new SubscriptionProperties(DumpAgent).ByObjectId(Domain.id, "domain");
+            m_subscriptionProperties = new SubscriptionProperties((Psa9DumpAgent)DumpAgent).ByObjectId(Domain.id, "domain");
 
             base.doDomainDump();
         }
