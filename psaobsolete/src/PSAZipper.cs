@@ -172,7 +172,7 @@ namespace psaobsolete
 
 
         /// <summary>
-        /// This is the volume number. Zero always means the base file name. Nothing shown here ever
+        /// This is the volume number. Zero always means the base file name. Nothing in this class ever
         /// increments it.
         /// </summary>
         protected int m_num = 0;
@@ -433,7 +433,7 @@ namespace psaobsolete
                 // The value 16 is the DOS directory attribute. The reader copies it back from the
                 // central directory, so the entry is seen as a directory whatever its name.
                 // dirName is not used.
-                entry.ExternalFileAttributes |= 16;
+                entry.ExternalFileAttributes |= (int)FileAttributes.Directory;
                 m_file.PutNextEntry(entry);
             }
             catch (Exception ex)
