@@ -360,12 +360,12 @@ namespace WinAgentWebSrv {
                 }
             }
             string[][] ret = new string[HeadList.Count][];
-            string s2 = String.Empty;
+            string logText = String.Empty;
             for (int i = 0; i < HeadList.Count; i++) {
                 ret[i] = new string[2] { HeadList[i].ToString(), m_headers[HeadList[i].ToString()] };
-                s2 += String.Format("{0}:{1};", ret[i][0], ret[i][1]);
+                logText += String.Format("{0}:{1};", ret[i][0], ret[i][1]);
             }
-            logCall("GetUnknownRequestHeaders ret", s2);
+            logCall("GetUnknownRequestHeaders ret", logText);
             return ret;
         }
         #region FlushResponse

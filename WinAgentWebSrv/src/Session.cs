@@ -406,8 +406,8 @@ namespace WinAgentWebSrv
 			ArrayList res = new ArrayList();
 			string[] list = Directory.GetFiles(Path, Mask);
 			res.AddRange(list);
-			string[] list1 = Directory.GetDirectories(Path);
-			foreach(string subdir in list1)
+			string[] subdirs = Directory.GetDirectories(Path);
+			foreach(string subdir in subdirs)
 			{
 				res.AddRange(getFiles(subdir, Mask));
 			}
