@@ -200,21 +200,21 @@ namespace DNSMigrMng
 				// the next one.
 				if( DNSProvider == null )
 				{
-					bool f = false;
+					bool backedUp = false;
 					DnsLogger.Debug("DNSProvider is null. Try registed providers.");
-					for( int i = 0 ; i < DNSProvider.ProviderCount && !f ; i++ )
+					for( int i = 0 ; i < DNSProvider.ProviderCount && !backedUp ; i++ )
 					{
 						DNSProvider = DNSProvider.GetProvider(i,true);
 
 						if( DNSProvider != null && DNSProvider.CanCheckZone && DNSProvider.HasDnsZone(zone)) 
 						{
 							DNSProvider.BackupDnsZone(zone);
-							f = true;
+							backedUp = true;
 						}
 					}
 
-					if( !f )
-						for( int i = 0 ; i < DNSProvider.ProviderCount && !f ; i++ )
+					if( !backedUp )
+						for( int i = 0 ; i < DNSProvider.ProviderCount && !backedUp ; i++ )
 						{
 							DNSProvider = DNSProvider.GetProvider(i,true);
 							if( DNSProvider != null && !DNSProvider.CanCheckZone )
@@ -222,7 +222,7 @@ namespace DNSMigrMng
 								try
 								{
 									DNSProvider.BackupDnsZone(zone);
-									f = true;
+									backedUp = true;
 								}
 								catch(Exception ex)
 								{
@@ -233,7 +233,7 @@ namespace DNSMigrMng
 
 						// Reached only when neither pass backed the zone up; caught below and
 						// registered as an error.
-						if( !f )
+						if( !backedUp )
 							throw new MigratorException( string.Format("Cannot backup zone {0}. Provider not found!",zone.Name) );
 				}
 				else
@@ -485,9 +485,9 @@ namespace DNSMigrMng
 					if( zonesName != null )
 					{
 						zonestorest = false;
-						foreach( string zzz in zonesName )
+						foreach( string zoneName in zonesName )
 						{
-							if( string.Compare( zone.Name , zzz ,true) == 0 )
+							if( string.Compare( zone.Name , zoneName ,true) == 0 )
 							{
 								zonestorest = true;
 								break;

@@ -451,11 +451,11 @@ namespace DNSMigrMng
 						PropertyInfo pinfo = this.GetType().GetProperty( key );
 						if ( pinfo != null )
 						{
-							object val2 = null;
+							object typedValue = null;
 							if ( val != null )
-								val2 = System.Convert.ChangeType( val, pinfo.PropertyType );
+								typedValue = System.Convert.ChangeType( val, pinfo.PropertyType );
 
-							pinfo.SetValue( this, val2, null );
+							pinfo.SetValue( this, typedValue, null );
 						}
 						else
 						{
@@ -465,11 +465,11 @@ namespace DNSMigrMng
 							FieldInfo finfo = this.GetType().GetField( key );
 							if ( finfo != null )
 							{
-								object val2 = null;
+								object typedValue = null;
 								if ( val != null )
-									val2 = System.Convert.ChangeType( val, finfo.FieldType );
+									typedValue = System.Convert.ChangeType( val, finfo.FieldType );
 
-								finfo.SetValue( this, val2 );
+								finfo.SetValue( this, typedValue );
 							}
 							else
 							{

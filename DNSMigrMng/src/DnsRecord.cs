@@ -221,11 +221,11 @@ namespace DNSMigrMng
 				Class = string.Empty;
 			}
 
-			string str2 = string.Empty;
+			string result = string.Empty;
 
 			if (writeHeader)
 			{
-				str2 = string.Format("{0} {1} {2} {3}", new object[] {Name, TTL, Class, RecordType.ToString() }).Trim();
+				result = string.Format("{0} {1} {2} {3}", new object[] {Name, TTL, Class, RecordType.ToString() }).Trim();
 			}
 			for (int j = 0; j < FieldList.Length; j++)
 			{
@@ -233,19 +233,19 @@ namespace DNSMigrMng
 				{
 					if (Fields[j] != null)
 					{
-						str2 = str2 + string.Format(" {0} ", Fields[j]);
+						result = result + string.Format(" {0} ", Fields[j]);
 					}
 					else
 					{
-						str2 = str2 + string.Format(" {0} ", FieldList[j]);
+						result = result + string.Format(" {0} ", FieldList[j]);
 					}
 				}
 				else if (!FieldList[j].StartsWith("%%"))
 				{
-					str2 = str2 + " " + FieldList[j] + " ";
+					result = result + " " + FieldList[j] + " ";
 				}
 			}
-			return str2.Trim();
+			return result.Trim();
 		}
 
 		#endregion

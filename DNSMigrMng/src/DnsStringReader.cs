@@ -187,10 +187,10 @@ namespace DNSMigrMng
 				{
 					tmp = defaultTTL != null ? defaultTTL : TTLValue.DefaultTTL.ToString();
 				}
-				Type type1 = DnsRecord.GetDnsRecordType(type);
-				if (type1 != null)
+				Type recordType = DnsRecord.GetDnsRecordType(type);
+				if (recordType != null)
 				{
-					DnsRecord result = (DnsRecord)System.Activator.CreateInstance(type1, new object[]{name});
+					DnsRecord result = (DnsRecord)System.Activator.CreateInstance(recordType, new object[]{name});
 					if (Class != null)
 						result.RecordClass = Class;
 					if (tmp != null)
@@ -289,35 +289,35 @@ namespace DNSMigrMng
 		private static string readDnsLine(TextReader reader)
 		{
 			string text = null;
-			string str2;
-			int num = 0;
-			while ((str2 = reader.ReadLine()) != null)
+			string line;
+			int brackets = 0;
+			while ((line = reader.ReadLine()) != null)
 			{
-				str2 = killComments(str2);
-				if (str2 != string.Empty)
+				line = killComments(line);
+				if (line != string.Empty)
 				{
 					// A space keeps joined lines apart: a continuation line need not be indented.
-					text = text == null ? str2 : text + " " + str2;
-					for (int i = 0; i < str2.Length; i++)
+					text = text == null ? line : text + " " + line;
+					for (int i = 0; i < line.Length; i++)
 					{
-						if (str2[i] == '(')
+						if (line[i] == '(')
 						{
-							num++;
+							brackets++;
 						}
-						else if (str2[i] == ')')
+						else if (line[i] == ')')
 						{
-							num--;
+							brackets--;
 						}
-						checkBracketValue(num, text);
+						checkBracketValue(brackets, text);
 					}
-					if (num == 0)
+					if (brackets == 0)
 					{
 						break;
 					}
-					checkBracketValue(num, text);
+					checkBracketValue(brackets, text);
 				}
 			}
-			checkBracketValue(num, text);
+			checkBracketValue(brackets, text);
 			return text;
 		}
 		/// <summary>
