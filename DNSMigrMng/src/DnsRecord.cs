@@ -165,13 +165,10 @@ namespace DNSMigrMng
 				throw new ArgumentNullException("Format");
 			}
 
-			string FieldListString = Format;
-
-            string[] FieldList = FieldListString.Split(';');
+            string[] FieldList = Format.Split(';');
 			string[] Fields = new string[FieldList.Length];
 
 			string TTL = null;
-			FieldInfo[] fields = this.GetType().GetFields();
 
 			for (int i = 0; i < FieldList.Length; i++)
 			{

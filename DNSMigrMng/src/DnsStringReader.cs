@@ -215,8 +215,7 @@ namespace DNSMigrMng
 		/// <param name="Format">Format string of the record</param>
 		protected static void ReadFormatString(DnsRecord record, DnsStringReader reader, string Format)
 		{
-			string FieldListString = Format;
-			string[] FieldList = FieldListString.Split(';');
+			string[] FieldList = Format.Split(';');
 			string text = null;
 			for (int i = 0; i < FieldList.Length; i++)
 			{

@@ -39,7 +39,7 @@ namespace DNSMigrMng.DnsRecords
 						if ( addrString != string.Empty )
 							addrString = addrString + '.';
                         
-						addrString = addrString + ((string)addrParts[addrParts.Length-i]);
+						addrString = addrString + addrParts[addrParts.Length-i];
 					}
 				}
 				else
