@@ -29,7 +29,7 @@ namespace DNSMigrMng.DnsRecords
 
 		public override string GetStdFormatString()
 		{
-			// The fields are ordered by this list. "%%END" appears to mark that ServiceMap takes
+			// The fields are ordered by this list. "%%END" marks that ServiceMap takes
 			// the rest of the line.
 			return "Address;Protocol;%%END;ServiceMap;";
 		}
